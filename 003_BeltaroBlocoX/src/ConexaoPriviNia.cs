@@ -2,7 +2,7 @@ using System.Data.SqlClient;
 
 namespace Beltaro.BlocoX
 {
-    internal class ConexaoPriviNia
+    public class ConexaoPriviNia
     {
         #region Construtor
         public ConexaoPriviNia(DadosAcesso dadosAcesso)

@@ -9,11 +9,6 @@ namespace Beltaro.BlocoX
     {
         #region Métodos Auxiliares
 
-        private static string EscaparSql(string valor)
-        {
-            return valor == null ? null : valor.Replace("'", "''");
-        }
-
         /// <summary>
         /// Rebuilds the pending-file queue from the database and reviews it; any failure is only
         /// reported through ListMessage, so callers never see an exception.

@@ -1,7 +1,6 @@
 using System;
 using Beltaro.BlocoX;
 using System.Collections.Generic;
-using Dicionarios;
 using System.Security.Cryptography.X509Certificates;
 using System.Security.Cryptography.Xml;
 using System.Security.Cryptography;
@@ -10,13 +9,6 @@ using System.Drawing.Imaging;
 using System.Security;
 using Beltaro.BlocoX.Transmissao.PriviNia;
 using Beltaro.BlocoX.Models;
-using Beltaro.BlocoX.Repositories;
-using Beltaro.Commons.Library.General;
-using Beltaro.Commons.Library.Certificado;
-using Beltaro.Commons.Library.Config;
-using Beltaro.Commons.Library.Params;
-using Beltaro.Commons.Library.Logs;
-using Beltaro.Commons.Library.Telemetria;
 using System.ServiceModel;
 
 namespace Beltaro.BlocoX

@@ -3,19 +3,13 @@ using System.Data.SqlClient;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography.X509Certificates;
 using System.Timers;
-using Beltaro.BlocoX.Enum;
-using Beltaro.BlocoX.Excecao;
-using Beltaro.BlocoX.Fiscal.Estoque.BlocoE.Modelo;
-using Beltaro.BlocoX.Fiscal.ImportacaoCertificadoDigital.View;
 using Beltaro.BlocoX.Properties;
 using Beltaro.BlocoX.Repositorio;
-using Beltaro.BlocoX.Repositorio.TBFili;
 using Beltaro.BlocoX.Transmissao.PriviNia.DTO;
 using Beltaro.BlocoX.Transmissao.PriviNia.Enums;
 using Beltaro.BlocoX.Transmissao.PriviNia.Resources;
 using Beltaro.BlocoX.Util;
 using Microsoft.Win32;
-using LinkRegression = Beltaro.BlocoX.Modelo.LinkRegression;
 
 namespace Beltaro.BlocoX
 {
@@ -44,7 +38,8 @@ namespace Beltaro.BlocoX
         {
             Normal = 0,
             Recuperacao1 = 1,
-            Recuperacao2 = 2
+            Recuperacao2 = 2,
+            TransmissaoAutomatica = 3
         }
 
         #region Synchronizer
@@ -78,6 +73,12 @@ namespace Beltaro.BlocoX
             SohEM = 2,
             EspecificoEM = 3,
             EspecificoRZ = 4,
+            // Os mesmos valores, nos nomes usados pelos chamadores.
+            RZeEM = Todos,
+            Reducao = SohRZ,
+            Estoque = SohEM,
+            ReducaoUnica = EspecificoRZ,
+            EstoqueUnico = EspecificoEM,
             /// <summary>
             /// Nenhum is -1, so it stays outside the 0-based range used by the other values.
             /// </summary>
@@ -93,6 +94,8 @@ namespace Beltaro.BlocoX
             AntesTransmitir = 1,
             AntesConsultar = 2,
             Consultar = 3,
+            AposConsultar = 4,
+            NaoAguardarRetorno = Todas,
             /// <summary>
             /// Nenhum is 99, so it does not follow on from the other values.
             /// </summary>

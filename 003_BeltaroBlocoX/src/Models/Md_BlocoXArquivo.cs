@@ -8,6 +8,20 @@ namespace Beltaro.BlocoX.Models
     /// </summary>
     class Md_BlocoXArquivo
     {
+        /// <summary>
+        /// Os valores de SITUACAO em LJ_BLOCOX_CONTROLE_GERA_XML.
+        /// </summary>
+        public enum eStatus
+        {
+            EmEspera = 0,
+            StandBy = 1,
+            GeradoAguardandoAssinatura = 2,
+            AssinadoAguardandoTransmissao = 3,
+            TransmitidoAguardandoAutorizacaoSEFAZ = 4,
+            RejeitadoSEFAZ = 5,
+            AutorizadoSEFAZ = 6
+        }
+
         //====================================================
         // Dados do Banco de Dados
         //====================================================

@@ -1,11 +1,6 @@
 using System.Data;
 using System.Data.SqlClient;
 using System.Diagnostics.CodeAnalysis;
-using Beltaro.BlocoX.Collections;
-using Beltaro.BlocoX.Datasets;
-using Beltaro.BlocoX.Poco;
-using Beltaro.BlocoX.Repositorio.Sistema;
-using LinkRegression = Beltaro.BlocoX.Modelo.LinkRegression;
 
 namespace Beltaro.BlocoX.Util
 {
