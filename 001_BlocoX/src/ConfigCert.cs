@@ -71,7 +71,7 @@ namespace BlocoX
 			{
 				// On failure the message is shown and the previous list is kept, because the list
 				// is cleared only after success.
-				cert = Beltaro.BlocoX.Util.CertificadoDigitalUtil.ConstruirCertificadoDigital(sCodigoFilial, null);
+				cert = Beltaro.BlocoX.Util.CertificadoDigitalUtil.ConstruirCertificadoDigital(sCodigoFilial, new SqlConnection(ConnectionStringUtil.GetConnectionString()));
 			}
 			catch (Exception ex)
 			{

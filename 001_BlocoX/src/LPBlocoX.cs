@@ -305,7 +305,7 @@ namespace BlocoX
             StatusBase = "Início: " + DateTime.Now.ToString();
             sInfoAcao = StatusBase + "\n";
 
-            Beltaro.BlocoX.Main objLX = new Beltaro.BlocoX.Main { UsaCertDb = this.bUsaCertDb, CertSubject = m_CertSubject, ETipo = m_AmbienteProducao ? TipoAmbiente.eTAProducao : TipoAmbiente.eTAHomologacao, ValidarAntesTransmitir = this.checkBoxWSValid.Checked };
+            Beltaro.BlocoX.Main objLX = new Beltaro.BlocoX.Main { UsaCertDb = this.bUsaCertDb, CertSubject = m_CertSubject, ETipo = m_AmbienteProducao ? TipoAmbiente.eTAProducao : TipoAmbiente.eTAHomologacao, ValidarAntesTransmitir = this.cbUsarWSDeValidacao.Checked };
             // Passes an empty equipment id and true as the last argument. The single-file path
             // passes the pending equipment and false instead.
             Sucesso = objLX.IniciarBlocoX(this.m_InfoConexao.AW, this.m_InfoConexao.Usuario, this.m_InfoConexao.Senha,
@@ -395,7 +395,7 @@ namespace BlocoX
             string sMensagem = "";
             LPBlocoX.eAcaoAtual StatusAtual = eAcaoAtual.StandBy;
             int IdBlocoXRetorno = 0, IdBlocoXAtual = 0, SituacaoBlocoX = 0, SituacaoBlocoXAtual = 0;
-            bool FRegerar = checkBoxForcarRegerar.Checked;
+            bool FRegerar = cbFRegerar.Checked;
             bool AceitarEstoqueVazio = false;
 
             if (this.m_InfoPend.QtdeRZ == 0)
@@ -422,7 +422,7 @@ namespace BlocoX
             this.labelAcao.Text = StatusBase + " - Iniciando o processo do Bloco X...";
             this.Refresh();
 
-            Beltaro.BlocoX.Main objLX = new Beltaro.BlocoX.Main { UsaCertDb = this.bUsaCertDb, Info = "<INFO_CHAVE>", CertSubject = m_CertSubject, ETipo = m_AmbienteProducao ? TipoAmbiente.eTAProducao : TipoAmbiente.eTAHomologacao, ValidarAntesTransmitir = checkBoxWSValid.Checked };
+            Beltaro.BlocoX.Main objLX = new Beltaro.BlocoX.Main { UsaCertDb = this.bUsaCertDb, Info = "<INFO_CHAVE>", CertSubject = m_CertSubject, ETipo = m_AmbienteProducao ? TipoAmbiente.eTAProducao : TipoAmbiente.eTAHomologacao, ValidarAntesTransmitir = cbUsarWSDeValidacao.Checked };
             Sucesso = objLX.IniciarBlocoX(this.m_InfoConexao.AW, this.m_InfoConexao.Usuario, this.m_InfoConexao.Senha,
                                     this.m_InfoConexao.Servidor, this.m_InfoConexao.BD, Application.StartupPath,
                                     this.m_ConfigFile.CodigoFilial, "001", this.m_InfoPend.IdECF, "7.6", "<NUMERO_CREDENCIAMENTO>",
@@ -907,6 +907,8 @@ namespace BlocoX
                 
                     if (!String.IsNullOrEmpty(CertCnpj))
                     {
+                        // Only the subject, the first field of the first certificate listed.
+                        CertCnpj = CertCnpj.Split('\r', '\n')[0];
                         this.m_ConfigFile.CertSubject = CertCnpj;
                         m_CertSubject = CertCnpj;
                     }

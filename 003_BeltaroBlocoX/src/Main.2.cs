@@ -169,6 +169,7 @@ namespace Beltaro.BlocoX
 
                 _dadosAcesso.objCnx.Open();
 
+                Util.SqlUtil.Log = m_objLog;
                 var scripts = new ScriptsSQL();
                 scripts.ExecutarScripts(_dadosAcesso.objCnx);
             }

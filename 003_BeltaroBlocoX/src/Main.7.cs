@@ -192,7 +192,8 @@ namespace Beltaro.BlocoX
                 param.BlocoX = objArquivo.objArqBX;
                 param.CodigoFilial = this._dadosAcesso.strCodigoFilial;
                 param.CertSubject = this.m_objParamSvrBXdto.CertSubject;
-                X509Certificate2 curCertificado = Beltaro.BlocoX.Util.CertificadoDigitalUtil.ConstruirCertificadoDigital(param.CodigoFilial, _dadosAcesso.objCnx);
+                X509Certificate2 curCertificado = bUsaCertDb ? Beltaro.BlocoX.Util.CertificadoDigitalUtil.ConstruirCertificadoDigital(param.CodigoFilial, _dadosAcesso.objCnx)
+                                                             : CertificadoDigital.BuscarCertificado(param.CertSubject);
 
                 if (curCertificado == null)
                 {

@@ -79,7 +79,7 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
 
         }
 
-        static void SetarCertificado(string rootPath)
+        public static void SetarCertificado(string rootPath)
         {
             try
             {
