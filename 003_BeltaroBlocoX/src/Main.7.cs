@@ -678,9 +678,7 @@ namespace Beltaro.BlocoX
             string sArqConfig = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location) + "\\BX.cfg";
             string sConteudo = "";
 
-            // The connection block depends on this object's own ConfigFile server, while the
-            // values come from the argument.
-            if (this.ConfigFile.InfoConexao.Servidor.Length > 0)
+            if (configFile.InfoConexao.Servidor.Length > 0)
             {
                 sConteudo = sConteudo + cstServidor + configFile.InfoConexao.Servidor + cstCRLF;
                 sConteudo = sConteudo + cstBD + configFile.InfoConexao.BD + cstCRLF;
