@@ -1,5 +1,5 @@
 // Stand-in for the store's SQL Server: one TDS 7.4 client session (PRELOGIN, LOGIN7, SQL batch, RPC
-// sp_executesql, transaction manager requests, attention) over one PostgreSQL session.
+// sp_executesql, transaction manager requests, attention, MARS) over one PostgreSQL session.
 using System.Net.Sockets;
 using System.Numerics;
 using System.Text;
@@ -39,6 +39,13 @@ class Sessao
     internal string Host = "";
     internal readonly HashSet<string> MinhasGlobais = new();
 
+    // MARS: after the login every TDS packet travels in an SMP frame; each SMP session is one more
+    // request channel of this same session (same PostgreSQL connection, ## tables, HOST_NAME).
+    class Canal { public uint Recebidos, Enviados; }
+    bool marsPedido, smp;
+    int canal;
+    readonly Dictionary<int, Canal> canais = new();
+
     public Sessao(TcpClient c) { cliente = c; rede = c.GetStream(); }
 
     public void Executar()
@@ -52,8 +59,8 @@ class Sessao
                 if ((status & 0x18) != 0 && tipo != 0x06) Reiniciar((status & 0x08) != 0);
                 switch (tipo)
                 {
-                    case 0x12: PreLogin(); break;
-                    case 0x10: if (!Login(dados)) return; break;
+                    case 0x12: PreLogin(dados); break;
+                    case 0x10: if (!Login(dados)) return; smp = marsPedido; break;
                     case 0x01: Pedido(() => new Lote(this).Executar(Ucs2(dados, Cabecalhos(dados), dados.Length), null)); break;
                     case 0x03: Pedido(() => Rpc(dados)); break;
                     case 0x0E: Pedido(() => Transacao(dados)); break;
@@ -74,17 +81,55 @@ class Sessao
         var corpo = new MemoryStream();
         byte tipo = 0, primeiro = 0;
         bool inicio = true;
-        var cab = new byte[8];
         while (true)
         {
-            if (!Ler(cab)) return (0, 0, null);
-            int tam = cab[2] << 8 | cab[3];
-            var p = new byte[tam - 8];
-            if (!Ler(p)) return (0, 0, null);
-            if (inicio) { tipo = cab[0]; primeiro = cab[1]; inicio = false; }
-            corpo.Write(p);
-            if ((cab[1] & 1) != 0) return (tipo, primeiro, corpo.ToArray());
+            byte[] p = LerPacote();
+            if (p == null) return (0, 0, null);
+            if (inicio) { tipo = p[0]; primeiro = p[1]; inicio = false; }
+            corpo.Write(p, 8, p.Length - 8);
+            if ((p[1] & 1) != 0) return (tipo, primeiro, corpo.ToArray());
         }
+    }
+
+    /// <summary>One TDS packet (header included); under MARS, from the next SMP DATA frame.</summary>
+    byte[] LerPacote()
+    {
+        var cab = new byte[smp ? 16 : 8];
+        while (true)
+        {
+            if (!Ler(cab)) return null;
+            int tam = smp ? BitConverter.ToInt32(cab, 4) : cab[2] << 8 | cab[3];
+            var p = new byte[tam - cab.Length];
+            if (!Ler(p)) return null;
+            if (!smp) return cab.Concat(p).ToArray();
+            int sid = cab[2] | cab[3] << 8;
+            switch (cab[1])
+            {
+                case 0x01: canais[sid] = new Canal(); break;   // SYN
+                case 0x02: break;                               // ACK: the client's receive window is not enforced
+                case 0x04: canais.Remove(sid); break;           // FIN
+                case 0x08:                                      // DATA: one TDS packet
+                    canal = sid;
+                    if (!canais.TryGetValue(sid, out var c)) canais[sid] = c = new Canal();
+                    c.Recebidos++;
+                    if ((p[1] & 1) == 0) { Smp(0x02); rede.Flush(); }   // ACK: widens the client's window
+                    return p;
+            }
+        }
+    }
+
+    /// <summary>SMP frame on the current channel; WNDW lets the client send four packets past those received.</summary>
+    void Smp(int flags, byte[] tds = null)
+    {
+        int n = tds?.Length ?? 0;
+        var c = canais[canal];
+        var h = new byte[16];
+        h[0] = 0x53; h[1] = (byte)flags; h[2] = (byte)canal; h[3] = (byte)(canal >> 8);
+        BitConverter.GetBytes(16 + n).CopyTo(h, 4);
+        BitConverter.GetBytes(flags == 0x08 ? ++c.Enviados : c.Enviados).CopyTo(h, 8);
+        BitConverter.GetBytes(c.Recebidos + 4).CopyTo(h, 12);
+        rede.Write(h);
+        if (n > 0) rede.Write(tds);
     }
 
     bool Ler(byte[] b)
@@ -107,9 +152,10 @@ class Sessao
         do
         {
             int n = Math.Min(max, d.Length - pos);
-            var cab = new byte[] { 4, (byte)(pos + n >= d.Length ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0, id++, 0 };
-            rede.Write(cab);
-            rede.Write(d, pos, n);
+            var p = new byte[n + 8];
+            new byte[] { 4, (byte)(pos + n >= d.Length ? 1 : 0), (byte)((n + 8) >> 8), (byte)(n + 8), 0, 0, id++, 0 }.CopyTo(p, 0);
+            Array.Copy(d, pos, p, 8, n);
+            if (smp) Smp(0x08, p); else rede.Write(p);
             pos += n;
         } while (pos < d.Length);
         rede.Flush();
@@ -145,10 +191,13 @@ class Sessao
 
     // ---------- login ----------
 
-    void PreLogin()
+    void PreLogin(byte[] d)
     {
-        // VERSION 15.0.2000, ENCRYPTION NOT_SUP, INSTOPT 0, MARS off
-        byte[][] opcoes = { new byte[] { 15, 0, 0x07, 0xD0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, null, new byte[] { 0 } };
+        // MARS (option 4) on only for a client that asks for it; it then switches to SMP after the login
+        for (int i = 0; d[i] != 0xFF; i += 5)
+            if (d[i] == 4) marsPedido = d[(d[i + 1] << 8) | d[i + 2]] == 1;
+        // VERSION 15.0.2000, ENCRYPTION NOT_SUP, INSTOPT 0, MARS
+        byte[][] opcoes = { new byte[] { 15, 0, 0x07, 0xD0, 0, 0 }, new byte[] { 2 }, new byte[] { 0 }, null, new byte[] { (byte)(marsPedido ? 1 : 0) } };
         int pos = 4 * 5 + 1;
         for (int i = 0; i < opcoes.Length; i++)
         {

@@ -52,7 +52,10 @@ SQL
 for f in erp.sql dados.sql; do
     [ -f "$AQUI/$f" ] || { echo "stubs/sqlserver/$f não encontrado" >&2; exit 1; }
 done
-{ echo "SET ROLE blocox;"; cat "$AQUI/erp.sql"; echo; cat "$AQUI/dados.sql"; } | psql_pg -d "$BANCO" >/dev/null
+SEFAZ="127.0.0.1:${BLOCOX_SEFAZ_PORT:-18080}"
+{ echo "SET ROLE blocox;"; cat "$AQUI/erp.sql"; echo; cat "$AQUI/dados.sql"; echo
+  echo "UPDATE dbo.lx_config_blocox SET url_envio = replace(url_envio, '127.0.0.1:18080', '$SEFAZ'), url_consulta = replace(url_consulta, '127.0.0.1:18080', '$SEFAZ');"
+} | psql_pg -d "$BANCO" >/dev/null
 
 # TDS front end
 dotnet build -c Release -nologo -v q "$AQUI/ServidorSql.csproj" >"$PGDIR/tds-build.log" 2>&1 \

@@ -1,7 +1,9 @@
 using System;
 using System.Data;
 using System.Data.SqlClient;
+using System.IO;
 using System.Threading;
+using Beltaro.BlocoX;
 using Xunit;
 
 namespace BlocoX.Tests
@@ -197,6 +199,29 @@ namespace BlocoX.Tests
                 Assert.Equal(1, new SqlCommand(bloquear, outra).ExecuteNonQuery());
                 new SqlCommand(" IF OBJECT_ID(N'TEMPDB.." + tabela + "') IS NOT NULL begin; drop table " + tabela + " end;", outra).ExecuteNonQuery();
                 Assert.Equal(DBNull.Value, existe.ExecuteScalar());
+            }
+        }
+
+        [Fact]
+        public void BloqueioDoProcessamentoDeEstoqueEntreSessoes()
+        {
+            // Bloqueio asks for MARS and unlocks on the connection whose locking reader it never closed.
+            string cfg = Path.Combine(Path.GetDirectoryName(typeof(Bloqueio).Assembly.Location), "BX.cfg");
+            string antes = File.Exists(cfg) ? File.ReadAllText(cfg) : null;
+            File.WriteAllText(cfg, "[CONSTR]" + Conexao);
+            try
+            {
+                var dona = new Bloqueio();
+                Assert.True(dona.BloquearProcessamentoEstoque());
+                Assert.False(new Bloqueio().BloquearProcessamentoEstoque());
+                dona.DesbloquearProcessamentoEstoque();
+                var outra = new Bloqueio();
+                Assert.True(outra.BloquearProcessamentoEstoque());
+                outra.DesbloquearProcessamentoEstoque();
+            }
+            finally
+            {
+                if (antes != null) File.WriteAllText(cfg, antes); else File.Delete(cfg);
             }
         }
     }
