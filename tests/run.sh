@@ -5,7 +5,7 @@ set -uo pipefail
 cd "$(dirname "$0")/.."
 export MONO_IOMAP=all BLOCOX_SEFAZ_DELAY="${BLOCOX_SEFAZ_DELAY:-2}"
 bash stubs/start.sh || exit 1
-dotnet build BlocoX.slnx -nologo -v q || exit 1
+dotnet build BlocoX.slnx -nologo -v q -clp:ErrorsOnly || exit 1
 out=tests/BlocoX.Tests/bin/Debug/net48
 xvfb-run -a -s "-screen 0 1280x800x24" mono "$out/xunit.console.exe" "$out/BlocoX.Tests.dll" -noshadow -noappdomain "$@" | tee "$out/resultado.txt"
 rc=${PIPESTATUS[0]}

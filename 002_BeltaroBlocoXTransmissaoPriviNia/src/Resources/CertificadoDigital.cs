@@ -391,7 +391,7 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
             builder.AppendLine("-----BEGIN CERTIFICATE-----");
             // The whole certificate is exported as PFX and wrapped in lines of 76 characters
             // between the markers.
-            builder.AppendLine(Convert.ToBase64String(cert.Export(X509ContentType.Pfx), Base64FormattingOptions.InsertLineBreaks));
+            builder.AppendLine(Convert.ToBase64String(cert.Export(X509ContentType.Pfx, ""), Base64FormattingOptions.InsertLineBreaks));
             builder.AppendLine("-----END CERTIFICATE-----");
 
             string content = builder.ToString();
