@@ -46,7 +46,7 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia
 
             if (m_Parametros.TipoAmbiente == TipoAmbienteBlocoX.Contingencia)
             {
-                if (arquivo.Recibo.Length == 0)
+                if (string.IsNullOrEmpty(arquivo.Recibo))
                     arquivo.Recibo = Guid.NewGuid().ToString();
                 Emular(arquivo, m_Parametros.ECodRetRecepcao);
                 return;

@@ -43,8 +43,9 @@ namespace Beltaro.BlocoX
             sCommand = sCommand + "     INSERT INTO ##TB_PROCESSAMENTO_ESTOQUE" + Environment.NewLine;
             sCommand = sCommand + "     VALUES('001', @HOSTNAME) ";
             // Open is outside the try, so a connection failure propagates instead of returning
-            // false.
-            conn.Open();
+            // false. A connection left open by a refused attempt is used again.
+            if (conn.State != ConnectionState.Open)
+                conn.Open();
             try
             {
                 using (SqlCommand cmd = new SqlCommand(sCommand, conn))

@@ -385,7 +385,8 @@ namespace Beltaro.BlocoX
                     m_blnPodeProcTimer = true;
                 }
                 blnExecutandoEventoTimer = false;
-                aTimer.Enabled = true;
+                // EncerrarBlocoX (context Nenhum) may have run during this tick: the timer stays stopped.
+                aTimer.Enabled = m_ContextoArq != eTipoArquivo.Nenhum;
             }
         }
 
