@@ -55,6 +55,8 @@ namespace BlocoX.Tests
             main.EncerrarBlocoX();
             // A tick already under way finishes before the next test touches the data.
             Ambiente.Aguardar(() => !Ambiente.Campo<bool>(main, "blnExecutandoEventoTimer"), 20);
+            // The stock lock lives as long as the program's session: its end is the end of this POS.
+            Ambiente.Campo<Bloqueio>(main, "bloqueio").DesbloquearProcessamentoEstoque();
         }
 
         public void Dispose()
