@@ -214,6 +214,9 @@ namespace BlocoX
             m_ConfigFile.DataIniBXValida = true;
             m_ConfigFile.DataIniBX = new DateTime(2018, 3, 1);
             m_ConfigFile.CodigoFilial = "";
+            // Nothing looked up yet: closing the window validates the branch code, which must not
+            // query the connection that only ObterInformacoesLoja opens.
+            m_ConfigFile.CodigoFilialOld = "";
 
             m_InfoPend.IdECF = "";
             m_AmbienteProducao = true;
