@@ -211,6 +211,8 @@ namespace BlocoX.Tests
             File.WriteAllText(cfg, "[CONSTR]" + Conexao);
             try
             {
+                // A POS started earlier in this run keeps its lock while its session lasts: the test starts without it.
+                Ambiente.Executar(" IF OBJECT_ID(N'TEMPDB..##TB_PROCESSAMENTO_ESTOQUE') IS NOT NULL begin; drop table ##TB_PROCESSAMENTO_ESTOQUE end;");
                 var dona = new Bloqueio();
                 Assert.True(dona.BloquearProcessamentoEstoque());
                 Assert.False(new Bloqueio().BloquearProcessamentoEstoque());
