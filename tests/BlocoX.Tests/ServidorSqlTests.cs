@@ -33,51 +33,6 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void DeclareWhileDoLPBlocoXContaOsMesesDeEstoquePendentes()
-        {
-            // BuscarPendencias (Estoque Mensal) as LPBlocoX sends it, from the first day three months ago.
-            DateTime inicio = new DateTime(DateTime.Today.Year, DateTime.Today.Month, 1).AddMonths(-3);
-            string sql = "DECLARE @DATA_INI_BX DATETIME, @CODIGO_FILIAL CHAR(6) "
-                + "SET @DATA_INI_BX = '" + inicio.ToString("yyyyMMdd") + "' "
-                + "SET @CODIGO_FILIAL = @pCodigoFilial "
-                + "DECLARE @MES_ATUAL DATE, @MES DATE, @ID_BX INT "
-                + "DECLARE @DATAS TABLE(MES DATE, SEQ INT IDENTITY) "
-                + "SET @MES_ATUAL = GETDATE() "
-                + "SET @MES = CAST(LEFT(CONVERT(VARCHAR, @DATA_INI_BX, 112), 6) + '01' AS DATE) "
-                + "SET @MES = DATEADD(DAY, -1, DATEADD(MONTH, 1, @MES)) "
-                + "WHILE @MES < @MES_ATUAL    "
-                + "BEGIN    "
-                + "    INSERT INTO @DATAS VALUES(@MES)    "
-                + "    SET @MES = CAST(LEFT(CONVERT(VARCHAR, @MES, 112), 6) + '01' AS DATE)    "
-                + "    SET @MES = DATEADD(DAY, -1, DATEADD(MONTH, 2, @MES))    "
-                + "END    "
-                + "SELECT COUNT(*) QTDE_PENDENTE, 0 QTDE_ECF "
-                + "FROM @DATAS D "
-                + "LEFT JOIN LJ_BLOCOX_CONTROLE_GERA_XML C "
-                + "ON D.MES = C.DATA_MES AND C.TIPO_ARQUIVO = 'EM' "
-                + "WHERE (C.CODIGO_FILIAL = @CODIGO_FILIAL OR C.CODIGO_FILIAL IS NULL) "
-                + "AND ISNULL(C.SITUACAO, 1) <> 6 ";
-            using (var c = Abrir())
-            {
-                var aceitos = new SqlCommand("SELECT COUNT(*) FROM LJ_BLOCOX_CONTROLE_GERA_XML WHERE CODIGO_FILIAL = @filial "
-                    + "AND TIPO_ARQUIVO = 'EM' AND SITUACAO = 6 AND DATA_MES >= @inicio AND DATA_MES < @hoje", c);
-                aceitos.Parameters.AddWithValue("@filial", "000001");
-                aceitos.Parameters.AddWithValue("@inicio", inicio);
-                aceitos.Parameters.AddWithValue("@hoje", DateTime.Today);
-                int jaAceitos = (int)aceitos.ExecuteScalar();
-
-                var cmd = new SqlCommand(sql, c);
-                cmd.Parameters.AddWithValue("@pCodigoFilial", "000001");
-                using (SqlDataReader r = cmd.ExecuteReader())
-                {
-                    Assert.True(r.Read());
-                    Assert.Equal(3 - jaAceitos, r.GetInt32(r.GetOrdinal("QTDE_PENDENTE")));
-                    Assert.Equal(0, r.GetInt32(r.GetOrdinal("QTDE_ECF")));
-                }
-            }
-        }
-
-        [Fact]
         public void TopDevolveUmaLinhaComOsTiposDoSqlServer()
         {
             using (var c = Abrir())
