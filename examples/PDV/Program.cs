@@ -1,6 +1,6 @@
 // Exemplo: a parte do programa de ponto de venda (PDV) que usa o componente Main do Bloco X.
-// Inicia o Bloco X, acompanha as mensagens e o bloqueio de vendas, gera a próxima Redução Z
-// pendente e o Estoque Mensal do mês passado, grava e lê o BX.cfg e encerra.
+// Grava o BX.cfg, inicia o Bloco X, acompanha as mensagens e o bloqueio de vendas, gera a próxima
+// Redução Z pendente e o Estoque Mensal do mês passado, lê o BX.cfg e encerra.
 using System;
 using System.Threading;
 using Beltaro.BlocoX;
@@ -9,6 +9,13 @@ class Program
 {
     static void Main()
     {
+        // O BX.cfg ao lado da biblioteca vem antes do Main: o bloqueio do estoque lê dele a conexão ao ser criado.
+        new Main().Gravar(new ConfigFile
+        {
+            InfoConexao = new InfoConexaoModel { Servidor = "127.0.0.1,14330", BD = "ERPLOJA", Usuario = "blocox", Senha = "blocox123",
+                                                 ConnectionString = "data source=127.0.0.1,14330;initial catalog=ERPLOJA;user id=blocox;password=blocox123;" },
+            CodigoFilial = "000001"
+        });
         var bx = new Main { UsaCertDb = false, IntervaloSegundos = 2, IntervaloConsulta = 3 };
         DateTime fimMesPassado = DateTime.Today.AddDays(-DateTime.Today.Day);
 
@@ -22,12 +29,6 @@ class Program
         Console.WriteLine("GerarUmArquivo(2, " + fimMesPassado.ToString("MM/yyyy") + "): " + bx.GerarUmArquivo(2, fimMesPassado, 0, 0, ""));
         Mostrar(bx, 20);
 
-        bx.Gravar(new ConfigFile
-        {
-            InfoConexao = new InfoConexaoModel { Servidor = "127.0.0.1,14330", BD = "ERPLOJA", Usuario = "blocox", Senha = "blocox123",
-                                                 ConnectionString = "data source=127.0.0.1,14330;initial catalog=ERPLOJA;user id=blocox;password=blocox123;" },
-            CodigoFilial = "000001"
-        });
         bx.Ler();
         bx.EncerrarBlocoX();
     }

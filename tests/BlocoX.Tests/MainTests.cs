@@ -451,5 +451,31 @@ namespace BlocoX.Tests
             outro.Ler();
             Assert.Equal("CN=LOJA CENTRO LTDA:11222333000181", outro.CertSubject);
         }
+
+        // L12: the stock-processing lock between sessions: taken, refused to a second session, released, taken by another.
+        [Fact]
+        public void BloqueioDoProcessamentoDeEstoqueEntreSessoes()
+        {
+            // Bloqueio asks for MARS and unlocks on the connection whose locking reader it never closed.
+            string cfg = Path.Combine(Path.GetDirectoryName(typeof(Bloqueio).Assembly.Location), "BX.cfg");
+            string antes = File.Exists(cfg) ? File.ReadAllText(cfg) : null;
+            File.WriteAllText(cfg, "[CONSTR]" + Ambiente.Conexao);
+            try
+            {
+                // A POS started earlier in this run keeps its lock while its session lasts: the test starts without it.
+                Ambiente.Executar(" IF OBJECT_ID(N'TEMPDB..##TB_PROCESSAMENTO_ESTOQUE') IS NOT NULL begin; drop table ##TB_PROCESSAMENTO_ESTOQUE end;");
+                var dona = new Bloqueio();
+                Assert.True(dona.BloquearProcessamentoEstoque());
+                Assert.False(new Bloqueio().BloquearProcessamentoEstoque());
+                dona.DesbloquearProcessamentoEstoque();
+                var outra = new Bloqueio();
+                Assert.True(outra.BloquearProcessamentoEstoque());
+                outra.DesbloquearProcessamentoEstoque();
+            }
+            finally
+            {
+                if (antes != null) File.WriteAllText(cfg, antes); else File.Delete(cfg);
+            }
+        }
     }
 }
