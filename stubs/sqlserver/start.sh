@@ -25,7 +25,10 @@ if [ ! -s "$PGDIR/data/PG_VERSION" ]; then
     comopg "$PGBIN/initdb" -D "$PGDIR/data" -U postgres -E UTF8 --locale=C.UTF-8 \
         --auth-local=peer --auth-host=scram-sha-256 >"$PGDIR/initdb.log"
 fi
-if ! comopg "$PGBIN/pg_ctl" -D "$PGDIR/data" status >/dev/null 2>&1; then
+# A postmaster.pid left by a stopped machine may name a live process that is not this server
+PGPID="$(head -1 "$PGDIR/data/postmaster.pid" 2>/dev/null || true)"
+if ! tr '\0' ' ' <"/proc/${PGPID:-0}/cmdline" 2>/dev/null | grep -q -- "-D $PGDIR/data"; then
+    rm -f "$PGDIR/data/postmaster.pid"
     comopg "$PGBIN/pg_ctl" -D "$PGDIR/data" -l "$PGDIR/postgres.log" -w -t 60 \
         -o "-p $PGPORT -c listen_addresses=127.0.0.1 -c unix_socket_directories=$PGDIR" start >/dev/null
 fi
