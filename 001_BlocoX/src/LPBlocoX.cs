@@ -158,18 +158,19 @@ namespace BlocoX
                 // case-insensitively with "true".
                 Conteudo = Conteudo + LPBlocoX.cstCertDb + this.CertDb.ToString() + LPBlocoX.cstCRLF;
 
-                // The date is written last without a trailing CRLF; ObterConteudoCampo then reads
-                // it up to the end of the file. Anything appended after it must start with a CRLF.
+                // The last field has no trailing CRLF; ObterConteudoCampo then reads it up to the
+                // end of the file. The branch code, when there is one, follows the date on a line
+                // of its own.
                 if (this.DataIniBXValida)
                     Conteudo = Conteudo + LPBlocoX.cstDataIniBX + this.DataIniBX.ToString("yyyyMMdd");
+
+                if (this.CodigoFilial.Length > 0)
+                    Conteudo = Conteudo + LPBlocoX.cstCRLF + LPBlocoX.cstCodigoFilial + this.CodigoFilial;
 
                 // Conteudo always holds at least the CertDb line at this point, so the file is
                 // always written.
                 if (Conteudo.Length > 0)
                     File.WriteAllText(NomeArq, Conteudo);
-
-                if (this.CodigoFilial.Length > 0)
-                    Conteudo = Conteudo + LPBlocoX.cstCodigoFilial + this.CodigoFilial;
             }
         }
         /// <summary>
@@ -561,6 +562,7 @@ namespace BlocoX
                         // success.
                         SituacaoBlocoXAtual = SituacaoBlocoX;
                         Sucesso = true;
+                        PdvDataReader.Close();
                     }
                 }
                 
@@ -647,7 +649,7 @@ namespace BlocoX
                     + "SELECT COUNT(*) QTDE_PENDENTE, 0 QTDE_ECF "
                     + "FROM @DATAS D "
                     + "LEFT JOIN LJ_BLOCOX_CONTROLE_GERA_XML C "
-                    + "ON D.MES = C.DATA_MES AND C.TIPO_ARQUIVO = 'EM' "
+                    + "ON D.MES = C.DATA_MES AND C.TIPO_ARQUIVO = 'EM' AND C.CODIGO_FILIAL = @CODIGO_FILIAL "
                     + "WHERE (C.CODIGO_FILIAL = @CODIGO_FILIAL OR C.CODIGO_FILIAL IS NULL) "
                     + "AND ISNULL(C.SITUACAO, 1) <> 6 ";
             }
@@ -712,7 +714,7 @@ namespace BlocoX
                     + "SELECT TOP 1 @CODIGO_FILIAL AS CODIGO_FILIAL, '' AS ID_EQUIPAMENTO, CAST(0 AS SMALLINT) AS CRO, CAST(0  AS SMALLINT) AS CRZ, MES AS DATA_MES, 'EM' AS TIPO_ARQUIVO, ISNULL(C.SITUACAO, 0) AS SITUACAO "
                     + "FROM @DATAS D "
                     + "LEFT JOIN LJ_BLOCOX_CONTROLE_GERA_XML C "
-                    + "ON D.MES = C.DATA_MES AND C.TIPO_ARQUIVO = 'EM' "
+                    + "ON D.MES = C.DATA_MES AND C.TIPO_ARQUIVO = 'EM' AND C.CODIGO_FILIAL = @CODIGO_FILIAL "
                     + "WHERE (C.CODIGO_FILIAL = @CODIGO_FILIAL OR C.CODIGO_FILIAL IS NULL) "
                     + "AND ISNULL(C.SITUACAO, 1) <> 6 "
                     + "ORDER BY D.MES";
@@ -1047,6 +1049,7 @@ namespace BlocoX
                 }
                 else
                     Close();
+                return;
             }
 
             if (!ConexaoOk)
@@ -1200,7 +1203,7 @@ namespace BlocoX
             {
                 m_TipoArquivo = 2;
                 lblTipoArq.Text = "Tipo de Arquivo: Estoque Mensal";
-                checkBoxPodeVazio.Enabled = true;
+                cbEstoqueVazio.Enabled = true;
             }
         }
         private void btnBuscarPendencias_Click(object sender, EventArgs e)

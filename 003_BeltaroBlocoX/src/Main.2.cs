@@ -22,9 +22,9 @@ namespace Beltaro.BlocoX
         /// <summary>
         /// Starts the component: builds the working folders, stores the access data, opens the
         /// database and runs the scripts, loads parameters and pending files, then arms the timer.
-        /// Returns true whenever it reaches the end; failures in the folder, connection and timer
-        /// steps are only logged and queued for the cashier, while a failure in the parameter or
-        /// pending-file step is rethrown.
+        /// Returns true whenever it reaches the end; a failure in the folder or connection step is
+        /// logged, queued for the cashier and returns false, a failure in the timer step is only
+        /// logged and queued, while a failure in the parameter or pending-file step is rethrown.
         /// </summary>
         public bool IniciarBlocoX(bool bWindowsAutentication, string strUser, string strPassword, string strSource,
             string strCatalog, string strPathPriviNia, string strCodigoFilial, string strTerminal, string stIdEquipamento,
@@ -107,8 +107,7 @@ namespace Beltaro.BlocoX
                 }
 
                 // Unlike TipoArquivo, an invalid BloqueioPAF throws. The exception is caught by
-                // the block below, so the access data is not built and the later steps run with
-                // the previous _dadosAcesso.
+                // the block below, which ends the start before the access data is built.
                 switch((eTipoArquivo) BloqueioPAF)
                 {
                     case eTipoArquivo.Todos:
@@ -154,12 +153,11 @@ namespace Beltaro.BlocoX
                 string msg = "Erro nas informações de conexão. " + ex.Message;
                 m_objLog.RegistrarLog(Log.LogDestino.Arquivo, Log.Ocorrencia.IniciarBXErro, msg, 0);
                 ListMessage(msg);
+                return false;
             }
             
 
-            // If this step fails, objCnx may be left null and the InfoConexaoModel initializer
-            // below then throws a NullReferenceException, because nothing stops execution after
-            // the failure.
+            // If this step fails, the start ends here: the steps below need the open connection.
             try
             {
                 var conexao = new ConexaoPriviNia(_dadosAcesso);
@@ -178,6 +176,7 @@ namespace Beltaro.BlocoX
                 string msg = "Erro ao tentar conectar com o banco de dados. " + e.Message;
                 m_objLog.RegistrarLog(Log.LogDestino.Arquivo, Log.Ocorrencia.IniciarBXErro, msg, 0);
                 ListMessage(msg);
+                return false;
             }
 
             // Unlike _dadosAcesso, this keeps the user, password, server and catalog exactly as
@@ -447,7 +446,7 @@ namespace Beltaro.BlocoX
                         blnContextoIncompativel = (m_ContextoProc != eTipoArquivo.EspecificoRZ);
                         break;
                     case eTipoArquivo.EspecificoEM:
-                        blnContextoIncompativel = (m_ContextoProc != eTipoArquivo.EspecificoRZ);
+                        blnContextoIncompativel = (m_ContextoProc != eTipoArquivo.EspecificoEM);
                         break;
                     case eTipoArquivo.SohRZ:
                     case eTipoArquivo.SohEM:
@@ -476,6 +475,7 @@ namespace Beltaro.BlocoX
                     m_SInterrupt.NovoContextoProc = TipoProc;
                     m_SInterrupt.DataMes = DataMes;
                     m_SInterrupt.ObrigaRegerar = ObrigaRegerar;
+                    m_SInterrupt.Situacao = Situacao;
 
                     // RZ
                     if (m_SInterrupt.TipoArquivo == eTipoArquivo.SohRZ)

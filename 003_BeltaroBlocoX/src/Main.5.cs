@@ -236,6 +236,7 @@ namespace Beltaro.BlocoX
                             if (ProcessoEstoqueBloqueado && m_objArquivoAtual.TIPO_ARQUIVO == "RZ")
                             {
                                 bloqueio.DesbloquearProcessamentoEstoque();
+                                ProcessoEstoqueBloqueado = false;
                             }
 
                             m_objLog.RegistrarLog(Log.LogDestino.Arquivo, Log.Ocorrencia.Aviso, "Processando arquivo de blocoX" + IdBlocoX, IdBlocoX);
@@ -380,8 +381,9 @@ namespace Beltaro.BlocoX
                         m_blnPodeProcTimer = true;
                     }
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                    m_objLog.RegistrarLog(Log.LogDestino.Arquivo, Log.Ocorrencia.Generico, ex.Message, 0);
                     m_blnPodeProcTimer = true;
                 }
                 blnExecutandoEventoTimer = false;

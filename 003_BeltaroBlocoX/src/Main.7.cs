@@ -303,6 +303,10 @@ namespace Beltaro.BlocoX
                 while (!saida)
                 {
                     var pos1 = retReceibo.IndexOf("-")+1;
+                    // No dash left, or fewer than the 27 characters a recibo has after its first
+                    // dash: the text carries no recibo.
+                    if (pos1 == 0 || retReceibo.Length - pos1 < 27)
+                        break;
                     // The remainder starts right after a dash; a dash at offset 4, 9 or 14 marks
                     // the 8-4-4-4-12 layout of a 36-character recibo. For "x
                     // abcdefgh-ijkl-mnop-qrst-uvwxyz012345", pos1 is 11 and offset 4 of the

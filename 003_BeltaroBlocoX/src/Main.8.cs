@@ -124,11 +124,11 @@ namespace Beltaro.BlocoX
         {
             get
             {
-                // The guard and both SELECTs test the incoming validity dates against the current
-                // time, not any stored row. @data_fim_validade is the number argument of DateAdd
-                // and the date argument is the literal 1. When any active row exists at all, the
-                // UPDATE overwrites every active row rather than only this branch's row.
-                return @"IF NOT EXISTS(SELECT TOP 1 * FROM dbo.BLOCOX_CERTIFICADO_DIGITAL where getdate() between @data_ini_validade and DateAdd(day, @data_fim_validade,1 ) AND INATIVO = 0) " +
+                // The guard and the UPDATE look for this branch's active row with the same validity
+                // dates. Both SELECTs test the incoming validity dates against the current time,
+                // not any stored row. @data_fim_validade is the number argument of DateAdd and the
+                // date argument is the literal 1.
+                return @"IF NOT EXISTS(SELECT TOP 1 * FROM dbo.BLOCOX_CERTIFICADO_DIGITAL where DATA_INI_VALIDADE = @data_ini_validade AND DATA_FIM_VALIDADE = @data_fim_validade AND INATIVO = 0 AND CODIGO_FILIAL = @codigo_filial) " +
                     "BEGIN " +
                     "INSERT INTO dbo.BLOCOX_CERTIFICADO_DIGITAL(CODIGO_FILIAL," +
                                             " CERTIFICADO," +
@@ -140,7 +140,7 @@ namespace Beltaro.BlocoX
                     "END " +
                     "ELSE " +
                     "BEGIN " +
-                        "UPDATE dbo.BLOCOX_CERTIFICADO_DIGITAL SET CODIGO_FILIAL = @codigo_filial, CERTIFICADO = @certificado, DATA_INI_VALIDADE = @data_ini_validade, DATA_FIM_VALIDADE = @data_fim_validade , INATIVO = @inativo, DATA_PARA_TRANSFERENCIA = getdate()  where getdate() between @data_ini_validade and DateAdd(day, @data_fim_validade,1 ) AND INATIVO = 0  " +
+                        "UPDATE dbo.BLOCOX_CERTIFICADO_DIGITAL SET CODIGO_FILIAL = @codigo_filial, CERTIFICADO = @certificado, DATA_INI_VALIDADE = @data_ini_validade, DATA_FIM_VALIDADE = @data_fim_validade , INATIVO = @inativo, DATA_PARA_TRANSFERENCIA = getdate()  where DATA_INI_VALIDADE = @data_ini_validade AND DATA_FIM_VALIDADE = @data_fim_validade AND INATIVO = 0 AND CODIGO_FILIAL = @codigo_filial " +
                         "SELECT TOP 1 * FROM dbo.BLOCOX_CERTIFICADO_DIGITAL where getdate() between @data_ini_validade and DateAdd(day, @data_fim_validade,1 ) AND INATIVO = 0 " +
                     "END ";
             }

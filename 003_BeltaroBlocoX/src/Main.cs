@@ -391,13 +391,13 @@ namespace Beltaro.BlocoX
             bool m_blnProcessamento = false;
             bool m_blnSolicitouProcessamento = false;
 
-            // The checks below only log and report; execution continues, so a null _dadosAcesso
-            // still ends in a NullReferenceException on the next access.
+            // Each check below logs and reports, and a failed one returns 0: nothing is requested.
             if (_dadosAcesso == null)
             {
                 var strMsg = "Bloco X não iniciado.";
                 m_objLog.RegistrarLog(Log.LogDestino.Arquivo, Log.Ocorrencia.GerarArqErro, strMsg, 0);
                 ListMessage(strMsg);
+                return intIDArquivo;
             }
 
             if (Tipo != 1 && Tipo != 2)
@@ -405,6 +405,7 @@ namespace Beltaro.BlocoX
                 var strMsg = "Parâmetro Tipo (" + Tipo + ") com conteúdo inválido.";
                 m_objLog.RegistrarLog(Log.LogDestino.Arquivo, Log.Ocorrencia.GerarArqErro, strMsg, 0);
                 ListMessage(strMsg);
+                return intIDArquivo;
             }
 
             if (_dadosAcesso.intTipoArquivo != 0 && _dadosAcesso.intTipoArquivo != Tipo)
@@ -412,15 +413,15 @@ namespace Beltaro.BlocoX
                 var strMsg = "Parâmetro Tipo (" + Tipo + ") com conteúdo inválido para o contexto (" + _dadosAcesso.intTipoArquivo + ").";
                 m_objLog.RegistrarLog(Log.LogDestino.Arquivo, Log.Ocorrencia.GerarArqErro, strMsg, 0);
                 ListMessage(strMsg);
+                return intIDArquivo;
             }
 
-            // IdEquipamento must not be null, because reading Length on null throws here before
-            // any message is produced.
-            if (Tipo == 1 && IdEquipamento.Length == 0)
+            if (Tipo == 1 && string.IsNullOrEmpty(IdEquipamento))
             {
                 var strMsg = "Parâmetro IdEquipamento é obrigatório quando Tipo = 1.";
                 m_objLog.RegistrarLog(Log.LogDestino.Arquivo, Log.Ocorrencia.GerarArqErro, strMsg, 0);
                 ListMessage(strMsg);
+                return intIDArquivo;
             }
 
             // Processing only starts once this request for an interruption is granted; if it is
@@ -486,6 +487,7 @@ namespace Beltaro.BlocoX
                 var strMsg = "Bloco X não iniciado.";
                 m_objLog.RegistrarLog(Log.LogDestino.Arquivo, Log.Ocorrencia.GerarArqErro, strMsg, 0);
                 ListMessage(strMsg);
+                return blnRetorno;
             }
 
             if (Tipo != 1 && Tipo != 2)
@@ -493,6 +495,7 @@ namespace Beltaro.BlocoX
                 var strMsg = "Parâmetro Tipo (" + Tipo + ") com conteúdo inválido.";
                 m_objLog.RegistrarLog(Log.LogDestino.Arquivo, Log.Ocorrencia.GerarArqErro, strMsg, 0);
                 ListMessage(strMsg);
+                return blnRetorno;
             }
 
             if (_dadosAcesso.intTipoArquivo != 0 && _dadosAcesso.intTipoArquivo != Tipo)
@@ -500,6 +503,7 @@ namespace Beltaro.BlocoX
                 var strMsg = "Parâmetro Tipo (" + Tipo + ") com conteúdo inválido para o contexto (" + _dadosAcesso.intTipoArquivo + ").";
                 m_objLog.RegistrarLog(Log.LogDestino.Arquivo, Log.Ocorrencia.GerarArqErro, strMsg, 0);
                 ListMessage(strMsg);
+                return blnRetorno;
             }
 
             try

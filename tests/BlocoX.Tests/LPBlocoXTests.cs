@@ -314,6 +314,9 @@ namespace BlocoX.Tests
                 Assert.Equal("Quantidade Redução Z não transmitidas: 11\nReferentes a 2 ECFs.\n\nTipo: RZ\nECF: " + Ecf2 + "\nData: " +
                     Inicio.AddDays(2).ToString("dd/MM/yyyy") + "\nCRO: 2\nCRZ: 17\nSituação: gerar\n", Texto(j, "richTextBoxPend"));
                 C<RadioButton>(j, "radioButton1").Checked = true;
+                // Another branch's accepted stock of that month leaves it pending here.
+                Executar("INSERT INTO DBO.LJ_BLOCOX_CONTROLE_GERA_XML (ID_BLOCOX, CODIGO_FILIAL, TIPO_ARQUIVO, ID_EQUIPAMENTO, CRO, CRZ, DATA_MES, SITUACAO) " +
+                    "VALUES (2, @F, 'EM', '', 0, 0, @D, 6)", "@F", "000002", "@D", Inicio.AddMonths(1).AddDays(-1));
                 Clicar(j, "btnBuscarPendencias_Click");
                 Assert.Equal("Quantidade Estoque Mensal não transmitidos: 2\n\nTipo: EM\nData: " +
                     Inicio.AddMonths(1).AddDays(-1).ToString("dd/MM/yyyy") + "\nSituação: gerar\n", Texto(j, "richTextBoxPend"));
@@ -321,7 +324,7 @@ namespace BlocoX.Tests
                 C<DateTimePicker>(j, "dateTimePickerIniBX").Value = Dia20;
                 Clicar(j, "btnBuscarPendencias_Click");
                 Assert.StartsWith("Quantidade Redução Z não transmitidas: 2\n", Texto(j, "richTextBoxPend"));
-                Assert.EndsWith("[DATAINIBX]" + Dia20.ToString("yyyyMMdd"), Cfg);
+                Assert.EndsWith("[DATAINIBX]" + Dia20.ToString("yyyyMMdd") + "\r\n[CODIGOFILIAL]" + CodigoFilial, Cfg);
             });
         }
 

@@ -138,6 +138,12 @@ namespace BlocoX.Tests
             Iniciar(Ambiente.Inicio, 2, "", segurar: true);
             Assert.False(main.BloquearPAF);
             Assert.Equal(new[] { "HÁ 2 ARQUIVOS COM INFORMAÇÕES DO ESTOQUE MENSAL PENDENTES DE TRANSMISSÃO AO FISCO." }, Mensagens());
+
+            // A wrong password is logged and told, and the start ends there.
+            var recusado = new Main { UsaCertDb = false };
+            Assert.False(recusado.IniciarBlocoX(false, Ambiente.Usuario, "errada", Ambiente.Servidor, Ambiente.BD, pasta,
+                Ambiente.CodigoFilial, "001", "", "7.6", credenciamento, Ambiente.Inicio, 0));
+            Assert.Contains(Mensagens(), m => m.StartsWith("Erro ao tentar conectar com o banco de dados."));
         }
 
         // L2, L12: the timer alone takes each pending file, signed with the store's certificate, to the SEFAZ's acceptance;
@@ -185,6 +191,8 @@ namespace BlocoX.Tests
                 Assert.Equal(999, main.SituacaoUltArquivo);
                 Assert.Empty(Mensagens());
                 Assert.Contains("@LXNAOGERA", Log());
+                // The refused request's stock context lasts until the next tick.
+                Assert.True(Ambiente.Aguardar(() => Ambiente.Campo<object>(main, "m_ContextoProc").ToString() == "Todos", 5));
                 Assert.Equal(0, Convert.ToInt32(Ambiente.Escalar("SELECT COUNT(*) FROM DBO.LJ_BLOCOX_CONTROLE_GERA_XML WHERE TIPO_ARQUIVO = @T", "@T", "EM")));
 
                 int id = main.GerarUmArquivo(2, FimMesPassado, 0, 0, "", blnPermiteVazio: true);
@@ -192,6 +200,7 @@ namespace BlocoX.Tests
                 Assert.Equal(3, main.SituacaoUltArquivo);
                 // A second request while that file is on its way is refused.
                 Assert.False(main.GerarArquivos(2));
+                Assert.Equal(0, main.GerarUmArquivo(2, FimMesPassado, 0, 0, "", blnPermiteVazio: true));
                 Assert.Contains("Ação não realizada. Existe arquivo de Estoque Mensal sendo gerado ou transmitido no momento.", Mensagens());
                 Assert.True(Aguardar(id, 6));
                 Assert.DoesNotContain("<Produto>", File.ReadAllText(Path.Combine(pasta, "BLOCOX", "EM" + FimMesPassado.ToString("yyyyMM") + ".xml")));
@@ -359,6 +368,9 @@ namespace BlocoX.Tests
             DateTime data = MesPassado.AddDays(19);
             Iniciar(data, 1, Ecf1, segurar: true);
             int id = Id("RZ", Ecf1, data);
+            // A Z reduction without its equipment is refused.
+            Assert.Equal(0, main.GerarUmArquivo(1, data, 46, 1, null));
+            Assert.Equal(new[] { "Parâmetro IdEquipamento é obrigatório quando Tipo = 1." }, Mensagens());
             Assert.Equal(id, main.GerarUmArquivo(1, data, 46, 1, Ecf1));
             main.IntervaloSegundos = 600;
 
@@ -409,6 +421,7 @@ namespace BlocoX.Tests
             Assert.Equal(recibo, Main.RetonarRecibo("1009 - Arquivo já recebido anteriormente. Recibo: " + recibo));
             Assert.Equal(recibo, Main.RetonarRecibo("3001 - Arquivo já processado anteriormente. Recibo: " + recibo + "."));
             Assert.Equal("", Main.RetonarRecibo("1008 - Arquivo recebido. Recibo: " + recibo));
+            Assert.Equal("", Main.RetonarRecibo("3001 - Recibo: x"));
         }
 
         [Fact]
@@ -466,9 +479,10 @@ namespace BlocoX.Tests
                 Ambiente.Executar(" IF OBJECT_ID(N'TEMPDB..##TB_PROCESSAMENTO_ESTOQUE') IS NOT NULL begin; drop table ##TB_PROCESSAMENTO_ESTOQUE end;");
                 var dona = new Bloqueio();
                 Assert.True(dona.BloquearProcessamentoEstoque());
-                Assert.False(new Bloqueio().BloquearProcessamentoEstoque());
-                dona.DesbloquearProcessamentoEstoque();
                 var outra = new Bloqueio();
+                Assert.False(outra.BloquearProcessamentoEstoque());
+                Assert.False(outra.BloquearProcessamentoEstoque());
+                dona.DesbloquearProcessamentoEstoque();
                 Assert.True(outra.BloquearProcessamentoEstoque());
                 outra.DesbloquearProcessamentoEstoque();
             }

@@ -58,6 +58,10 @@ namespace BlocoX.Tests
             Assert.Equal("", certificados.ObterCertificados("FILTRO QUE NAO EXISTE", false));
 
             X509Certificate2 certificado = CertificadoDigital.BuscarCertificado(Ambiente.Subject);
+            // Subject, start and end of validity.
+            Assert.StartsWith(Ambiente.Subject + "\r" + certificado.NotBefore.ToString("dd/MM/yyyy HH:mm:ss") + "\r" + certificado.NotAfter.ToString("dd/MM/yyyy HH:mm:ss") + "\n", lista);
+            // Without a certificate nothing is signed, and the error says so.
+            Assert.StartsWith("Erro ao tentar assinar um XML", Assert.Throws<Exception>(() => CertificadoDigital.AssinarXml(Xml)).Message);
             string assinado = CertificadoDigital.AssinarXml(Xml, certificado);
             Assert.Equal(assinado, CertificadoDigital.AssinarXml(assinado, certificado));
             var documento = new XmlDocument();
@@ -76,6 +80,8 @@ namespace BlocoX.Tests
             string base64 = CertificadoDigital.ExportCertToBase64(certificado);
             Assert.Equal(certificado.Thumbprint, CertificadoDigital.RetornarCertificadoDigitalConvertidoDeBase64(base64).Thumbprint);
             Assert.Equal(certificado.Thumbprint, new CertificadoDigital().RetornarCertificadoDigitalFromBase64(base64).Thumbprint);
+            // Only the certificate is exported, never its private key.
+            Assert.False(CertificadoDigital.RetornarCertificadoDigitalConvertidoDeBase64(base64).HasPrivateKey);
 
             // The chain goes, one element after the other, into the day's file in Certificados.
             string arquivo = Path.Combine(Ambiente.Pasta, "Certificados", "Certificado_" + DateTime.Now.ToString("yyyyMMdd") + ".txt");

@@ -108,10 +108,11 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
             // The log is reset at the start of each signing. It is static, so it is shared by
             // every caller of this class.
             m_InfoLog = "AssinarXML=";
-            // A key is taken only when the certificate carries a private key. The cast requires an
-            // RSA key exposed through RSACryptoServiceProvider; any other key type makes the cast
-            // throw here, before the try block, so that error does not get the log prefix.
-            var rsaKey = certificate.HasPrivateKey
+            // A key is taken only when a certificate carrying a private key is given; without one,
+            // an unsigned XML fails in ComputeSignature below. The cast requires an RSA key exposed
+            // through RSACryptoServiceProvider; any other key type makes the cast throw here,
+            // before the try block, so that error does not get the log prefix.
+            var rsaKey = certificate != null && certificate.HasPrivateKey
                              ? (RSACryptoServiceProvider)certificate.PrivateKey
                              : null;
 
@@ -206,11 +207,11 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
                     if (strFiltroMaiusculo.Length > 0)
                     {
                         if (strAssunto.ToUpper().Contains(strFiltroMaiusculo))
-                           strSerial += strAssunto + "\r" + x509.NotAfter.ToString(FormatoData) + "\r" +  x509.NotAfter.ToString(FormatoData) + "\n";
+                           strSerial += strAssunto + "\r" + x509.NotBefore.ToString(FormatoData) + "\r" +  x509.NotAfter.ToString(FormatoData) + "\n";
                         
                     }
                     else
-                        strSerial += strAssunto + "\r" + x509.NotAfter.ToString(FormatoData) + "\r" + x509.NotAfter.ToString(FormatoData) + "\n";
+                        strSerial += strAssunto + "\r" + x509.NotBefore.ToString(FormatoData) + "\r" + x509.NotAfter.ToString(FormatoData) + "\n";
                 }
 
                 store.Close();
@@ -233,13 +234,13 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
                             // appears anywhere in the result. A subject that is a substring of one
                             // already listed is therefore skipped as well.
                             if (!strSerial.Contains(strAssunto))
-                                strSerial += strAssunto + "\r" + x509.NotAfter.ToString(FormatoData) + "\r" + x509.NotAfter.ToString(FormatoData) + "\n";
+                                strSerial += strAssunto + "\r" + x509.NotBefore.ToString(FormatoData) + "\r" + x509.NotAfter.ToString(FormatoData) + "\n";
                         }
                     }
                     else
                     {
                         if (!strSerial.Contains(strAssunto))
-                            strSerial += strAssunto + "\r" + x509.NotAfter.ToString(FormatoData) + "\r" + x509.NotAfter.ToString(FormatoData) + "\n";
+                            strSerial += strAssunto + "\r" + x509.NotBefore.ToString(FormatoData) + "\r" + x509.NotAfter.ToString(FormatoData) + "\n";
                     }
                 }
                 store.Close();
@@ -389,9 +390,9 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
             StringBuilder builder = new StringBuilder();
 
             builder.AppendLine("-----BEGIN CERTIFICATE-----");
-            // The whole certificate is exported as PFX and wrapped in lines of 76 characters
-            // between the markers.
-            builder.AppendLine(Convert.ToBase64String(cert.Export(X509ContentType.Pfx, ""), Base64FormattingOptions.InsertLineBreaks));
+            // Only the certificate (DER, without its private key) is exported, wrapped in lines of
+            // 76 characters between the markers.
+            builder.AppendLine(Convert.ToBase64String(cert.Export(X509ContentType.Cert), Base64FormattingOptions.InsertLineBreaks));
             builder.AppendLine("-----END CERTIFICATE-----");
 
             string content = builder.ToString();
