@@ -27,7 +27,7 @@ if [ ! -s "$PGDIR/data/PG_VERSION" ]; then
 fi
 # A postmaster.pid left by a stopped machine may name a live process that is not this server
 PGPID="$(head -1 "$PGDIR/data/postmaster.pid" 2>/dev/null || true)"
-if ! tr '\0' ' ' <"/proc/${PGPID:-0}/cmdline" 2>/dev/null | grep -q -- "-D $PGDIR/data"; then
+if ! tr '\0' ' ' 2>/dev/null <"/proc/${PGPID:-0}/cmdline" | grep -q -- "-D $PGDIR/data"; then
     rm -f "$PGDIR/data/postmaster.pid"
     comopg "$PGBIN/pg_ctl" -D "$PGDIR/data" -l "$PGDIR/postgres.log" -w -t 60 \
         -o "-p $PGPORT -c listen_addresses=127.0.0.1 -c unix_socket_directories=$PGDIR" start >/dev/null
