@@ -27,10 +27,10 @@ namespace Beltaro.BlocoX
       // Primeiro analisa a pendência referente à RZ
       if (m_UltQtdePendenciasRZ > 0)
       {
-        bool blnExibir = blnExibirMensagem && (m_ContextoArq == eTipoArquivo.RZeEM || m_ContextoArq == eTipoArquivo.SohRZ);
-        // An explicit Contexto other than RZeEM overrides the configured m_ContextoArq when
+        bool blnExibir = blnExibirMensagem && (m_ContextoArq == eTipoArquivo.Todos || m_ContextoArq == eTipoArquivo.SohRZ);
+        // An explicit Contexto other than Todos overrides the configured m_ContextoArq when
         // deciding whether to show the message.
-        if (Contexto != eTipoArquivo.RZeEM)
+        if (Contexto != eTipoArquivo.Todos)
           blnExibir = (blnExibirMensagem && (Contexto == eTipoArquivo.SohRZ  ||  Contexto == eTipoArquivo.EspecificoRZ));
 
         strMsgMensagem = "";
@@ -75,8 +75,8 @@ namespace Beltaro.BlocoX
       // Agora analisa a mensagem referente ao EM
       if (m_UltQtdePendenciasEM > 0)
       {
-        bool blnExibir = blnExibirMensagem && (m_ContextoArq == eTipoArquivo.RZeEM || m_ContextoArq == eTipoArquivo.SohEM);
-        if (Contexto != eTipoArquivo.RZeEM)
+        bool blnExibir = blnExibirMensagem && (m_ContextoArq == eTipoArquivo.Todos || m_ContextoArq == eTipoArquivo.SohEM);
+        if (Contexto != eTipoArquivo.Todos)
           blnExibir = (blnExibirMensagem && (Contexto == eTipoArquivo.SohEM ||  Contexto == eTipoArquivo.EspecificoEM));
 
         // Reset needed because the RZ pass leaves its match in these variables.
@@ -216,8 +216,8 @@ namespace Beltaro.BlocoX
         {
           // Define de acordo com a forma de uso qual o tipo de pendência para tratamento
           blnTrataPendencia = false;
-          // NaoAguardarRetorno accepts every situation except 999, which was removed above.
-          if (Tipo == eTipoPendencia.NaoAguardarRetorno)
+          // Todas accepts every situation except 999, which was removed above.
+          if (Tipo == eTipoPendencia.Todas)
             blnTrataPendencia = true;
           else if (Tipo == eTipoPendencia.AntesTransmitir && item.SITUACAO < 3)
             blnTrataPendencia = true;

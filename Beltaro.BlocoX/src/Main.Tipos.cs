@@ -73,12 +73,6 @@ namespace Beltaro.BlocoX
             SohEM = 2,
             EspecificoEM = 3,
             EspecificoRZ = 4,
-            // Os mesmos valores, nos nomes usados pelos chamadores.
-            RZeEM = Todos,
-            Reducao = SohRZ,
-            Estoque = SohEM,
-            ReducaoUnica = EspecificoRZ,
-            EstoqueUnico = EspecificoEM,
             /// <summary>
             /// Nenhum is -1, so it stays outside the 0-based range used by the other values.
             /// </summary>
@@ -95,7 +89,6 @@ namespace Beltaro.BlocoX
             AntesConsultar = 2,
             Consultar = 3,
             AposConsultar = 4,
-            NaoAguardarRetorno = Todas,
             /// <summary>
             /// Nenhum is 99, so it does not follow on from the other values.
             /// </summary>

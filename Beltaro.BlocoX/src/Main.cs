@@ -426,7 +426,7 @@ namespace Beltaro.BlocoX
 
             // Processing only starts once this request for an interruption is granted; if it is
             // refused the method returns 0 and the timer flag stays as it was.
-            m_blnSolicitouProcessamento = SolicitarInterrupcao((Tipo == 1) ? eTipoArquivo.ReducaoUnica : eTipoArquivo.EstoqueUnico, 0, IdEquipamento, Referencia, CRO, CRZ, 0, blnForcaGerar, true);
+            m_blnSolicitouProcessamento = SolicitarInterrupcao((Tipo == 1) ? eTipoArquivo.EspecificoRZ : eTipoArquivo.EspecificoEM, 0, IdEquipamento, Referencia, CRO, CRZ, 0, blnForcaGerar, true);
 
             if (m_blnSolicitouProcessamento)
             {
@@ -442,7 +442,7 @@ namespace Beltaro.BlocoX
                     var objArquivo = m_objArquivoAtual;
 
                     strProcedimento = "gerar um arquivo";
-                    var contextoProc = (Tipo == 1 ? eTipoArquivo.ReducaoUnica : eTipoArquivo.EstoqueUnico);
+                    var contextoProc = (Tipo == 1 ? eTipoArquivo.EspecificoRZ : eTipoArquivo.EspecificoEM);
                     m_ContextoProc = contextoProc;
                     m_AcaoAtual = eAcaoAtual.GerandoArquivo;
                     m_blnProcessamento = GerarUmArquivoInterno(m_objArquivoAtual, null);
@@ -510,7 +510,7 @@ namespace Beltaro.BlocoX
             {
                 strProcedimento = "verificar pendências";
 
-                contextoProc = (Tipo == 1 ? eTipoArquivo.Reducao : eTipoArquivo.Estoque);
+                contextoProc = (Tipo == 1 ? eTipoArquivo.SohRZ : eTipoArquivo.SohEM);
                 // The equipment, CRO and CRZ values are left blank here because the next pending
                 // file is chosen from the database rather than passed in.
                 blnSolicitouProcessamento = SolicitarInterrupcao(contextoProc, 0, "", DateTime.Now, 0, 0, 0, false, true);
