@@ -78,7 +78,7 @@ namespace Beltaro.BlocoX
                             objLoad.LoadInsert(strInsertTranslog);
 
                             // Ambos still writes to the file after a successful insert.
-                            lErroGravar = Destino == LogDestino.Ambos ? true : false;
+                            lErroGravar = Destino == LogDestino.Ambos;
                         }
                         else
                         {

@@ -525,13 +525,13 @@ namespace Beltaro.BlocoX
                 else
                 {
 
-                    string feminas = "";
+                    string strTipoArquivo = "";
 
                     try
                     {
                         // m_objArquivoAtual may be null here. The empty catch leaves the text
                         // empty, and the generic message is used instead.
-                        feminas = (m_objArquivoAtual.TIPO_ARQUIVO == "RZ" ? "Redução Z" : "Estoque Mensal");
+                        strTipoArquivo = (m_objArquivoAtual.TIPO_ARQUIVO == "RZ" ? "Redução Z" : "Estoque Mensal");
                     }
                     catch (Exception)
                     {
@@ -539,8 +539,8 @@ namespace Beltaro.BlocoX
                     }
                     
 
-                    if (feminas.Length > 0)
-                        strMensagemErro = "Não foi possível interromper, pois existe uma geração ou transmissão de arquivo de " + feminas + " em andamento.";
+                    if (strTipoArquivo.Length > 0)
+                        strMensagemErro = "Não foi possível interromper, pois existe uma geração ou transmissão de arquivo de " + strTipoArquivo + " em andamento.";
                     else
                         strMensagemErro = "Não foi possível interromper, pois existe uma geração ou transmissão de arquivo em andamento.";
 
@@ -568,23 +568,23 @@ namespace Beltaro.BlocoX
                 m_objLog.RegistrarLog(LogDestino, fTipoOcorrencia, strMensagemErro, IdArquivo);
                 if (MensagemUsuario)
                 {
-                    string _femininodogenero = "Ação não realizada. Existem arquivo de ";
-                    string feminogenero = "";
+                    string strMensagemUsuario = "Ação não realizada. Existem arquivo de ";
+                    string strTipoArquivo = "";
                     try
                     {
-                        feminogenero = (m_objArquivoAtual.TIPO_ARQUIVO == "RZ" ? "Redução Z" : "Estoque Mensal");
+                        strTipoArquivo = (m_objArquivoAtual.TIPO_ARQUIVO == "RZ" ? "Redução Z" : "Estoque Mensal");
                     }
                     catch (Exception)
                     {
 
                     }
 
-                    if (feminogenero.Length > 0)
-                        _femininodogenero = "Ação não realizada. Existe arquivo de " + feminogenero + " sendo gerado ou transmitido no momento.";
+                    if (strTipoArquivo.Length > 0)
+                        strMensagemUsuario = "Ação não realizada. Existe arquivo de " + strTipoArquivo + " sendo gerado ou transmitido no momento.";
                     else
-                        _femininodogenero = "Não foi possível realizar a operação.";
+                        strMensagemUsuario = "Não foi possível realizar a operação.";
 
-                    ListMessage(_femininodogenero);
+                    ListMessage(strMensagemUsuario);
                 }
 
             }

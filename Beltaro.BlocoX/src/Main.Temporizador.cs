@@ -198,10 +198,10 @@ namespace Beltaro.BlocoX
 
         private void Aguardar(Int32 Segundos)
         {
-            long Agora = DateTime.Now.Ticks / 10000000;
+            long Agora = DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
             do
             {
-            } while ((DateTime.Now.Ticks / 10000000) - Agora < Segundos);
+            } while ((DateTime.Now.Ticks / TimeSpan.TicksPerSecond) - Agora < Segundos);
         }
 
         /// <summary>
@@ -337,7 +337,7 @@ namespace Beltaro.BlocoX
                                             if (m_objArquivoAtual.PermiteTrocarArquivo)
                                                 if (!ObterPendencia(TendenciaProx))
                                                 {
-                                                    ObterPendencia((eTipoPendencia)(TendenciaProx == eTipoPendencia.Consultar ? eTipoPendencia.AntesConsultar : eTipoPendencia.AposConsultar));
+                                                    ObterPendencia(TendenciaProx == eTipoPendencia.Consultar ? eTipoPendencia.AntesConsultar : eTipoPendencia.AposConsultar);
                                                 }
                                     }
                                 }

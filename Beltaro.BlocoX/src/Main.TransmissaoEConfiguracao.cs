@@ -100,8 +100,7 @@ namespace Beltaro.BlocoX
                     // The in-memory SITUACAO and the pending state change before the UPDATE runs.
                     // If the UPDATE fails, the catch sets them to 5.
                     objArquivo.SITUACAO = 3;
-                    AtualizarPendencia(objArquivo)
-                        ;
+                    AtualizarPendencia(objArquivo);
                     objGT.LoadUpdate(strSQL, -1);
 
                     objGT.CommitTran();
@@ -263,14 +262,14 @@ namespace Beltaro.BlocoX
             catch (Exception ex)
             {
                 bool b_Salvou_Ret = false;
-                int id_nf = 0;
+                int idBlocoX = 0;
                 
                 // Errors are written to objArqBX when it exists, so they are logged later by
                 // TratarRetornoSEFAZ. Otherwise they go straight to the log, and only to the file
                 // when no ID is known.
                 if (objArquivo != null)
                 {
-                    id_nf = objArquivo.ID_BLOCOX;
+                    idBlocoX = objArquivo.ID_BLOCOX;
 
                     if (objArquivo.objArqBX != null)
                     {
@@ -281,8 +280,8 @@ namespace Beltaro.BlocoX
                 }
 
                 if (!b_Salvou_Ret)
-                    m_objLog.RegistrarLog(id_nf > 0 ? Log.LogDestino.Ambos : Log.LogDestino.Arquivo,
-                                                Log.Ocorrencia.TransmissaoErro, ex.Message, id_nf);
+                    m_objLog.RegistrarLog(idBlocoX > 0 ? Log.LogDestino.Ambos : Log.LogDestino.Arquivo,
+                                                Log.Ocorrencia.TransmissaoErro, ex.Message, idBlocoX);
             }
 
             return b_Ret;
@@ -293,29 +292,29 @@ namespace Beltaro.BlocoX
         /// </summary>
         public static string RetonarRecibo(string texto)
         {
-            string retReceibo = texto;
-            string tracoDefault = "";
+            string textoRestante = texto;
+            string recibo = "";
             bool saida = false;
             // Only messages with code 1009 or 3001 carry a recibo to extract. For any other text
             // the result is an empty string.
-            if(retReceibo.Contains("1009") || retReceibo.Contains("3001"))
+            if(textoRestante.Contains("1009") || textoRestante.Contains("3001"))
             {
                 while (!saida)
                 {
-                    var pos1 = retReceibo.IndexOf("-")+1;
+                    var pos1 = textoRestante.IndexOf("-")+1;
                     // No dash left, or fewer than the 27 characters a recibo has after its first
                     // dash: the text carries no recibo.
-                    if (pos1 == 0 || retReceibo.Length - pos1 < 27)
+                    if (pos1 == 0 || textoRestante.Length - pos1 < 27)
                         break;
                     // The remainder starts right after a dash; a dash at offset 4, 9 or 14 marks
                     // the 8-4-4-4-12 layout of a 36-character recibo. For "x
                     // abcdefgh-ijkl-mnop-qrst-uvwxyz012345", pos1 is 11 and offset 4 of the
                     // remainder is a dash.
-                    var restoDaStr = retReceibo.Substring(pos1, retReceibo.Length - pos1);
-                    var os1 = restoDaStr.Substring(4,1);
-                    var os2 = restoDaStr.Substring(9,1);
-                    var os3 = restoDaStr.Substring(14,1);
-                    if (os1 == "-" || os2 == "-" || os3 == "-")
+                    var restoDaStr = textoRestante.Substring(pos1, textoRestante.Length - pos1);
+                    var traco1 = restoDaStr.Substring(4,1);
+                    var traco2 = restoDaStr.Substring(9,1);
+                    var traco3 = restoDaStr.Substring(14,1);
+                    if (traco1 == "-" || traco2 == "-" || traco3 == "-")
                     {
                         saida = true;
                     }
@@ -324,19 +323,19 @@ namespace Beltaro.BlocoX
                         // The token starts 8 characters before the first dash, which is 9 before
                         // pos1. In the example, pos1 - 9 = 2, and the 36 characters from there are
                         // the whole recibo.
-                        tracoDefault = retReceibo.Substring(pos1 - 9, 36);
+                        recibo = textoRestante.Substring(pos1 - 9, 36);
                     }
                     else
                     {
                         // No layout match, so the search moves past this dash and checks the next
                         // one.
-                        retReceibo = restoDaStr;
+                        textoRestante = restoDaStr;
                     }
                 }
 
             }
             
-            return tracoDefault;
+            return recibo;
                 
         }
         /// <summary>
@@ -452,14 +451,14 @@ namespace Beltaro.BlocoX
                 string strSQL;
                 GetTable objGT = new GetTable(_dadosAcesso);
 
-                switch ((int)objArquivo.objArqBX.Status)
+                switch (objArquivo.objArqBX.Status)
                 {
-                    case -1:            // Status/StatusRetorno.Desconhecido:
+                    case StatusRetornoBlocoX.Desconhecido:
                         eOco = Log.Ocorrencia.RetSEFAZdesconhecido;
                         objArquivo.SITUACAO = 5;
                         AtualizarPendencia(objArquivo);
                         break;
-                    case 0:             // Status/StatusRetorno.EsperandoConsulta:
+                    case StatusRetornoBlocoX.AUT:
                         eOco = Log.Ocorrencia.RetSEFAZaguardando;
                         // A waiting status without a recibo cannot be queried later, so it is
                         // marked 5 instead of 4.
@@ -473,7 +472,7 @@ namespace Beltaro.BlocoX
                         }
                         AtualizarPendencia(objArquivo);
                         break;
-                    case 1:             // Status/StatusRetorno.Aceito:
+                    case StatusRetornoBlocoX.OK:
                         eOco = Log.Ocorrencia.RetSEFAZok;
                         // Acceptance counts as SITUACAO 6 only when a recibo came back. Otherwise
                         // it is marked 5.
@@ -487,12 +486,12 @@ namespace Beltaro.BlocoX
                         }
                         AtualizarPendencia(objArquivo);
                         break;
-                    case 2:             // Status/StatusRetorno.Erro:
+                    case StatusRetornoBlocoX.Rejeitado:
                         eOco = Log.Ocorrencia.RetSEFAZerro;
                         objArquivo.SITUACAO = 5;
                         AtualizarPendencia(objArquivo);
                         break;
-                    case 99:            // Status/StatusRetorno.Erro:
+                    case StatusRetornoBlocoX.ERR:
                         eOco = Log.Ocorrencia.TransmissaoErro;
                         break;
                     default:
@@ -553,25 +552,25 @@ namespace Beltaro.BlocoX
                 // on to the next file.
                 switch (objArquivo.SITUACAO)
                 {
-                    case 0:
-                    case 1:
+                    case (int)Md_BlocoXArquivo.eStatus.EmEspera:
+                    case (int)Md_BlocoXArquivo.eStatus.StandBy:
                         m_AcaoAtual = eAcaoAtual.GerandoArquivo;
                         break;
 
-                    case 2:
+                    case (int)Md_BlocoXArquivo.eStatus.GeradoAguardandoAssinatura:
                         m_AcaoAtual = eAcaoAtual.AssinandoArquivo;
                         break;
 
-                    case 3:
+                    case (int)Md_BlocoXArquivo.eStatus.AssinadoAguardandoTransmissao:
                         m_AcaoAtual = eAcaoAtual.TransmitindoArquivo;
                         break;
 
-                    case 4:
+                    case (int)Md_BlocoXArquivo.eStatus.TransmitidoAguardandoAutorizacaoSEFAZ:
                         m_AcaoAtual = eAcaoAtual.ConsultandoArquivo;
                         break;
 
-                    case 5:
-                    case 6:
+                    case (int)Md_BlocoXArquivo.eStatus.RejeitadoSEFAZ:
+                    case (int)Md_BlocoXArquivo.eStatus.AutorizadoSEFAZ:
 
                         // Automatic transmission shows no per-file approval or rejection message.
                         if (m_ContextoOperacao != eContextoOperacao.TransmissaoAutomatica)
@@ -614,7 +613,7 @@ namespace Beltaro.BlocoX
             Log objLog;
             string strAcao = "";
             bool b_Ret = false;
-            bool b_SalvouMsgErro = false;
+            bool b_Sucesso = false;
             m_blnPodeProcTimer = false;
 
             if (objDA == null)
@@ -633,12 +632,12 @@ namespace Beltaro.BlocoX
                 strAcao = "gerar um arquivo";
                 GetTable objGT = new GetTable(objDA);               
 
-                b_SalvouMsgErro = GerarUmXML(objArquivo, objDA);
+                b_Sucesso = GerarUmXML(objArquivo, objDA);
 
-                if (b_SalvouMsgErro)
+                if (b_Sucesso)
                 {
-                    b_SalvouMsgErro = AssinarUmXML(objArquivo, objDA);
-                    if (b_SalvouMsgErro)
+                    b_Sucesso = AssinarUmXML(objArquivo, objDA);
+                    if (b_Sucesso)
                     {
                         // After a successful sign, this file becomes current and the timer is
                         // reset to a 1-second interval to carry it forward.
@@ -652,11 +651,11 @@ namespace Beltaro.BlocoX
                 
                 // Clears the current file on any failure, so the timer does not act on a partly
                 // processed file.
-                if (!b_SalvouMsgErro)
+                if (!b_Sucesso)
                     m_objArquivoAtual = null;
 
           
-                b_Ret = b_SalvouMsgErro;
+                b_Ret = b_Sucesso;
 
             }
             catch (Exception ex)
@@ -727,15 +726,14 @@ namespace Beltaro.BlocoX
                 this.ConfigFile.InfoConexao.Senha = ObterConteudoCampo(cstSenha, sConteudo);
 
                 cfgTemp = ObterConteudoCampo(cstAW, sConteudo);
-                this.ConfigFile.InfoConexao.AW = cfgTemp.ToLower() == "true" ? true : false;
+                this.ConfigFile.InfoConexao.AW = cfgTemp.ToLower() == "true";
                 this.ConfigFile.InfoConexao.ConnectionString = ObterConteudoCampo(cstConString, sConteudo);
 
                 CertSubject = ObterConteudoCampo(cstCertSubject, sConteudo);
                 this.ConfigFile.CodigoFilial = ObterConteudoCampo(cstCodigoFilial, sConteudo);
                 
-                cfgTemp = string.Empty;
                 cfgTemp = ObterConteudoCampo(cstCertDb, sConteudo);
-                this.ConfigFile.CertDb = cfgTemp.ToLower() == "true" ? true : false;
+                this.ConfigFile.CertDb = cfgTemp.ToLower() == "true";
 
                 cfgTemp = ObterConteudoCampo(cstDataIniBX, sConteudo);
                 if (cfgTemp.Length == 8)

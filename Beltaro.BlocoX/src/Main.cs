@@ -11,6 +11,7 @@ namespace Beltaro.BlocoX
     using Dapper;
     using Beltaro.BlocoX.Models;
     using Beltaro.BlocoX.Repositorio;
+    using Beltaro.BlocoX.Transmissao;
     using Beltaro.BlocoX.Transmissao.PriviNia;
     using Beltaro.BlocoX.Transmissao.PriviNia.DTO;
     using Beltaro.BlocoX.Transmissao.PriviNia.DTOs;
@@ -234,8 +235,8 @@ namespace Beltaro.BlocoX
                 {
                     switch (value)
                     {
-                        case 0:
-                        case 3:
+                        case TipoAmbiente.eTAProducao:
+                        case TipoAmbiente.eTAHomologacao:
                             m_ETipo = value;
                             break;
                         default:
@@ -353,7 +354,7 @@ namespace Beltaro.BlocoX
 
             // ETipo uses 0 for production and 3 for the restricted service, the same two values
             // the ETipo setter accepts.
-            return (m_AmbienteProducao ? 0 : 3);
+            return (m_AmbienteProducao ? TipoAmbiente.eTAProducao : TipoAmbiente.eTAHomologacao);
         }
 
         /// <summary>
@@ -388,8 +389,8 @@ namespace Beltaro.BlocoX
         {
             string strProcedimento = "";
             int intIDArquivo = 0;
-            bool m_blnProcessamento = false;
-            bool m_blnSolicitouProcessamento = false;
+            bool blnProcessamento = false;
+            bool blnSolicitouProcessamento = false;
 
             // Each check below logs and reports, and a failed one returns 0: nothing is requested.
             if (_dadosAcesso == null)
@@ -426,9 +427,9 @@ namespace Beltaro.BlocoX
 
             // Processing only starts once this request for an interruption is granted; if it is
             // refused the method returns 0 and the timer flag stays as it was.
-            m_blnSolicitouProcessamento = SolicitarInterrupcao((Tipo == 1) ? eTipoArquivo.EspecificoRZ : eTipoArquivo.EspecificoEM, 0, IdEquipamento, Referencia, CRO, CRZ, 0, blnForcaGerar, true);
+            blnSolicitouProcessamento = SolicitarInterrupcao((Tipo == 1) ? eTipoArquivo.EspecificoRZ : eTipoArquivo.EspecificoEM, 0, IdEquipamento, Referencia, CRO, CRZ, 0, blnForcaGerar, true);
 
-            if (m_blnSolicitouProcessamento)
+            if (blnSolicitouProcessamento)
             {
                 try
                 {
@@ -445,9 +446,9 @@ namespace Beltaro.BlocoX
                     var contextoProc = (Tipo == 1 ? eTipoArquivo.EspecificoRZ : eTipoArquivo.EspecificoEM);
                     m_ContextoProc = contextoProc;
                     m_AcaoAtual = eAcaoAtual.GerandoArquivo;
-                    m_blnProcessamento = GerarUmArquivoInterno(m_objArquivoAtual, null);
+                    blnProcessamento = GerarUmArquivoInterno(m_objArquivoAtual, null);
                     intIDArquivo = objArquivo.ID_BLOCOX;
-                    if (m_blnProcessamento == true)
+                    if (blnProcessamento == true)
                     {
                         m_AcaoAtual = eAcaoAtual.ProcessandoArquivo;
                     }
@@ -479,7 +480,7 @@ namespace Beltaro.BlocoX
             string strProcedimento = "";
             bool blnRetorno = false;
             bool blnSolicitouProcessamento = false;
-            bool m_blnProcessamento = false;
+            bool blnProcessamento = false;
             eTipoArquivo contextoProc;
 
             if (_dadosAcesso == null)
@@ -528,7 +529,7 @@ namespace Beltaro.BlocoX
 
                         m_ContextoProc = contextoProc;
                         m_AcaoAtual = eAcaoAtual.GerandoArquivo;
-                        m_blnProcessamento = GerarUmArquivoInterno(m_objArquivoAtual, null);
+                        blnProcessamento = GerarUmArquivoInterno(m_objArquivoAtual, null);
                         // Unlike GerarUmArquivo, the action becomes ProcessandoArquivo whatever
                         // GerarUmArquivoInterno returned.
                         m_AcaoAtual = eAcaoAtual.ProcessandoArquivo;
@@ -565,7 +566,7 @@ namespace Beltaro.BlocoX
                 m_objParamSvrBXdto = new ParametrosServicoBlocoXdto();
 
             // Every value other than 0 maps to contingency, which matches the restricted code 3.
-            m_objParamSvrBXdto.TipoAmbiente = (ETipo == 0 ? TipoAmbienteBlocoX.Producao : TipoAmbienteBlocoX.Contingencia);
+            m_objParamSvrBXdto.TipoAmbiente = (ETipo == TipoAmbiente.eTAProducao ? TipoAmbienteBlocoX.Producao : TipoAmbienteBlocoX.Contingencia);
 
             if (m_objParamSvrBXdto.TipoAmbiente == TipoAmbienteBlocoX.Contingencia)
                 m_objParamSvrBXdto.ECodigoRetorno = this.ECodigoRetorno;
