@@ -20,13 +20,13 @@ namespace BlocoX
 	public bool bCertificadoDoBancoDeDados = false;
     //Codigo da filial
 	public String sCodigoFilial {get; set;}
-    private System.Windows.Forms.Label label1;
+    private System.Windows.Forms.Label labelCertificado;
     private System.Windows.Forms.TextBox textBoxCert;
     private System.Windows.Forms.Button buttonBuscarCert;
     private System.Windows.Forms.Button buttonOk;
     private System.Windows.Forms.ListBox lbCertificados;
     private System.Windows.Forms.CheckBox checkBoxValido;
-    private System.Windows.Forms.Label label2;
+    private System.Windows.Forms.Label labelFiltro;
     private System.Windows.Forms.TextBox textBoxFiltro;
     private System.Windows.Forms.CheckBox chkUsaCertDb;
     private System.ComponentModel.IContainer components = null;
@@ -79,14 +79,7 @@ namespace BlocoX
 				return;
 			}
 			lbCertificados.Items.Clear();
-
-			ArrayList arrCertificados = new ArrayList();
-			arrCertificados.Add(cert.Subject);
-
-			for (int i = 0; i < arrCertificados.Count; i+=3)
-			{
-				lbCertificados.Items.Add(arrCertificados[i]);
-			}
+			lbCertificados.Items.Add(cert.Subject);
 		} 
 		else
 		{
@@ -159,25 +152,25 @@ namespace BlocoX
     }
     private void InitializeComponent()
     {
-      this.label1 = new System.Windows.Forms.Label();
+      this.labelCertificado = new System.Windows.Forms.Label();
       this.textBoxCert = new System.Windows.Forms.TextBox();
       this.buttonBuscarCert = new System.Windows.Forms.Button();
       this.buttonOk = new System.Windows.Forms.Button();
       this.lbCertificados = new System.Windows.Forms.ListBox();
       this.checkBoxValido = new System.Windows.Forms.CheckBox();
-      this.label2 = new System.Windows.Forms.Label();
+      this.labelFiltro = new System.Windows.Forms.Label();
       this.textBoxFiltro = new System.Windows.Forms.TextBox();
       this.chkUsaCertDb = new System.Windows.Forms.CheckBox();
       this.SuspendLayout();
       // 
-      // label1
+      // labelCertificado
       // 
-      this.label1.AutoSize = true;
-      this.label1.Location = new System.Drawing.Point(14, 20);
-      this.label1.Name = "label1";
-      this.label1.Size = new System.Drawing.Size(60, 13);
-      this.label1.TabIndex = 0;
-      this.label1.Text = "Certificado:";
+      this.labelCertificado.AutoSize = true;
+      this.labelCertificado.Location = new System.Drawing.Point(14, 20);
+      this.labelCertificado.Name = "labelCertificado";
+      this.labelCertificado.Size = new System.Drawing.Size(60, 13);
+      this.labelCertificado.TabIndex = 0;
+      this.labelCertificado.Text = "Certificado:";
       // 
       // textBoxCert
       // 
@@ -226,14 +219,14 @@ namespace BlocoX
       this.checkBoxValido.Text = "Apenas certificados válidos.";
       this.checkBoxValido.UseVisualStyleBackColor = true;
       // 
-      // label2
+      // labelFiltro
       // 
-      this.label2.AutoSize = true;
-      this.label2.Location = new System.Drawing.Point(18, 83);
-      this.label2.Name = "label2";
-      this.label2.Size = new System.Drawing.Size(32, 13);
-      this.label2.TabIndex = 7;
-      this.label2.Text = "Filtro:";
+      this.labelFiltro.AutoSize = true;
+      this.labelFiltro.Location = new System.Drawing.Point(18, 83);
+      this.labelFiltro.Name = "labelFiltro";
+      this.labelFiltro.Size = new System.Drawing.Size(32, 13);
+      this.labelFiltro.TabIndex = 7;
+      this.labelFiltro.Text = "Filtro:";
       // 
       // textBoxFiltro
       // 
@@ -260,13 +253,13 @@ namespace BlocoX
       this.ClientSize = new System.Drawing.Size(834, 394);
       this.Controls.Add(this.chkUsaCertDb);
       this.Controls.Add(this.textBoxFiltro);
-      this.Controls.Add(this.label2);
+      this.Controls.Add(this.labelFiltro);
       this.Controls.Add(this.checkBoxValido);
       this.Controls.Add(this.lbCertificados);
       this.Controls.Add(this.buttonOk);
       this.Controls.Add(this.buttonBuscarCert);
       this.Controls.Add(this.textBoxCert);
-      this.Controls.Add(this.label1);
+      this.Controls.Add(this.labelCertificado);
       this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedSingle;
       this.MaximizeBox = false;
       this.Name = "ConfigCert";

@@ -174,16 +174,15 @@ namespace BlocoX
             }
         }
         /// <summary>
-        /// Holds the pending item chosen by BuscarPendencias plus the counts. QtdeRZ holds the
-        /// pending count for either file type, including monthly stock. TipoArquivo is "RZ" or "EM"
-        /// and must match m_TipoArquivo before processing is allowed.
+        /// Holds the pending item chosen by BuscarPendencias plus the counts. TipoArquivo is "RZ" or
+        /// "EM" and must match m_TipoArquivo before processing is allowed.
         /// </summary>
         public struct sInfoPendencia
         {
-            public int QtdeRZ;
+            public int QtdePendente;
             public int QtdeECF;
             public int Situacao;
-            public DateTime DataRZ;
+            public DateTime DataMes;
             public int CRO;
             public int CRZ;
             public string IdECF;
@@ -205,7 +204,6 @@ namespace BlocoX
             m_InfoConexao.Senha = "";
             m_InfoConexao.AW = false;
             m_InfoConexao.ConnectionString = "";
-            m_CertSubject = "";
 
             // sInfoConexao is a struct, so this copies its fields. m_ConfigFile.InfoCon does not
             // follow later changes to m_InfoConexao until it is reassigned, while objCon stays
@@ -247,18 +245,18 @@ namespace BlocoX
         /// <summary>
         /// Busy wait that keeps the window responsive through Application.DoEvents. This is what
         /// lets the Interromper buttons clear m_ContinuarProcessamento while a processing loop
-        /// runs. Time is counted in whole seconds (Ticks / 10,000,000), so Aguardar(1) returns at
+        /// runs. Time is counted in whole seconds (Ticks / TicksPerSecond), so Aguardar(1) returns at
         /// the next second boundary: starting at 12.9 s it ends at 13.0 s, after only 0.1 s.
         /// </summary>
         private void Aguardar(int Segundos)
         {
-            long Start = DateTime.Now.Ticks / 10000000;
+            long Start = DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
             long Fim;
 
             do
             {
                 Application.DoEvents();
-                Fim = DateTime.Now.Ticks / 10000000;
+                Fim = DateTime.Now.Ticks / TimeSpan.TicksPerSecond;
             } while (Fim - Start < Segundos);
 
             return;
@@ -276,7 +274,7 @@ namespace BlocoX
             string StatusBase, sInfoAcao;
 
             // Runs at most once per program run, because m_BloquearResolverTodas is never cleared.
-            // QtdeRZ is also zero before the first search, since only BuscarPendencias fills it.
+            // QtdePendente is also zero before the first search, since only BuscarPendencias fills it.
             // The type checks refuse to run when pendings were searched for one type and the user
             // then switched to the other.
             if (this.m_BloquearResolverTodas)
@@ -284,7 +282,7 @@ namespace BlocoX
                 MessageBox.Show("Não é permitido executar essa função duas vezes.\nSaia do programa e entre novamente para executar.");
                 return Sucesso;
             }
-            else if (m_InfoPend.QtdeRZ == 0)
+            else if (m_InfoPend.QtdePendente == 0)
             {
                 MessageBox.Show("Não há pendência a tratar ou a função 'Buscar Pendências' não foi executada.");
                 return Sucesso;
@@ -347,7 +345,7 @@ namespace BlocoX
                     }
                     if (sAux.Length > 0)
                     {
-                        this.labelAcao.Text = StatusBase + String.Format("[Pendências={0}] {1}", objLX.QtdeArquivosFilaProcessamento.ToString(), sAux); ;
+                        this.labelAcao.Text = StatusBase + String.Format("[Pendências={0}] {1}", objLX.QtdeArquivosFilaProcessamento.ToString(), sAux);
                         this.Refresh();
                     }
 
@@ -388,7 +386,7 @@ namespace BlocoX
             return Sucesso;
         }
         /// <summary>
-        /// Generates, signs and sends only the item loaded by BuscarPendencias (DataRZ, CRZ, CRO,
+        /// Generates, signs and sends only the item loaded by BuscarPendencias (DataMes, CRZ, CRO,
         /// IdECF), then waits for its final state. Unlike the batch method, it has no once-per-run
         /// lock. Returns true only when the control table shows the approved situation, or when no
         /// control row exists for the file id.
@@ -402,7 +400,7 @@ namespace BlocoX
             bool FRegerar = cbFRegerar.Checked;
             bool AceitarEstoqueVazio = false;
 
-            if (this.m_InfoPend.QtdeRZ == 0)
+            if (this.m_InfoPend.QtdePendente == 0)
             {
                 MessageBox.Show("Não há pendência a tratar.");
 
@@ -444,15 +442,15 @@ namespace BlocoX
                 this.labelAcao.Text = StatusBase + " - Gerando e transmitindo arquivo...";
                 this.Refresh();
                 // A return of zero or less means no file id, which skips both wait loops.
-                IdBlocoXRetorno = objLX.GerarUmArquivo(this.m_TipoArquivo, this.m_InfoPend.DataRZ, this.m_InfoPend.CRZ, this.m_InfoPend.CRO, this.m_InfoPend.IdECF, FRegerar, AceitarEstoqueVazio);
+                IdBlocoXRetorno = objLX.GerarUmArquivo(this.m_TipoArquivo, this.m_InfoPend.DataMes, this.m_InfoPend.CRZ, this.m_InfoPend.CRO, this.m_InfoPend.IdECF, FRegerar, AceitarEstoqueVazio);
                 IdBlocoXAtual = objLX.IdArquivoAtual;
                 SituacaoBlocoX = objLX.SituacaoUltArquivo;
                 
                 this.m_ContinuarProcessamento = true;
-                // Waits while the library is still on this same file and the file's situation is
-                // neither 5 nor 6. A change in IdArquivoAtual means the library moved to another
+                // Waits while the library is still on this same file and the file is neither in
+                // error nor approved. A change in IdArquivoAtual means the library moved to another
                 // file, which also ends the wait.
-                while (IdBlocoXRetorno > 0 && SituacaoBlocoX != 5 && SituacaoBlocoX != 6 && IdBlocoXAtual == IdBlocoXRetorno && this.m_ContinuarProcessamento)
+                while (IdBlocoXRetorno > 0 && SituacaoBlocoX != (int)SqlUtil.enumBlocoXSituacao.btErro && SituacaoBlocoX != (int)SqlUtil.enumBlocoXSituacao.btTransmitidoAprovado && IdBlocoXAtual == IdBlocoXRetorno && this.m_ContinuarProcessamento)
                 {
                     StatusAtual = (LPBlocoX.eAcaoAtual)objLX.AcaoAtual;
                     switch (StatusAtual)
@@ -664,7 +662,7 @@ namespace BlocoX
                 PdvDataReader.Read();
 
                 this.m_InfoPend.QtdeECF = PdvDataReader.GetInt32(PdvDataReader.GetOrdinal("QTDE_ECF"));
-                this.m_InfoPend.QtdeRZ = PdvDataReader.GetInt32(PdvDataReader.GetOrdinal("QTDE_PENDENTE"));
+                this.m_InfoPend.QtdePendente = PdvDataReader.GetInt32(PdvDataReader.GetOrdinal("QTDE_PENDENTE"));
                 // Recorded so the Resolver methods can refuse to run after the user switches type.
                 this.m_InfoPend.TipoArquivo = m_TipoArquivo == 1 ? "RZ" : "EM";
                 PdvDataReader.Close();
@@ -672,15 +670,15 @@ namespace BlocoX
             
             if (m_TipoArquivo == 1)
             {
-                richTextBoxPend.Text = "Quantidade Redução Z não transmitidas: " + this.m_InfoPend.QtdeRZ.ToString() + "\n";
+                richTextBoxPend.Text = "Quantidade Redução Z não transmitidas: " + this.m_InfoPend.QtdePendente.ToString() + "\n";
                 richTextBoxPend.Text = richTextBoxPend.Text + "Referentes a " + this.m_InfoPend.QtdeECF.ToString() + " ECFs.\n";
             }
             else
             {
-                richTextBoxPend.Text = "Quantidade Estoque Mensal não transmitidos: " + this.m_InfoPend.QtdeRZ.ToString() + "\n";
+                richTextBoxPend.Text = "Quantidade Estoque Mensal não transmitidos: " + this.m_InfoPend.QtdePendente.ToString() + "\n";
             }
 
-            if (this.m_InfoPend.QtdeRZ > 0)
+            if (this.m_InfoPend.QtdePendente > 0)
             {
                 if (m_TipoArquivo == 1)
                 {
@@ -736,7 +734,7 @@ namespace BlocoX
                     this.m_InfoPend.IdECF = PdvDataReader.GetString(PdvDataReader.GetOrdinal("ID_EQUIPAMENTO"));
                     this.m_InfoPend.CRO = PdvDataReader.GetInt16(PdvDataReader.GetOrdinal("CRO"));
                     this.m_InfoPend.CRZ = PdvDataReader.GetInt16(PdvDataReader.GetOrdinal("CRZ"));
-                    this.m_InfoPend.DataRZ = PdvDataReader.GetDateTime(PdvDataReader.GetOrdinal("DATA_MES"));
+                    this.m_InfoPend.DataMes = PdvDataReader.GetDateTime(PdvDataReader.GetOrdinal("DATA_MES"));
                     this.m_InfoPend.TipoArquivo = PdvDataReader.GetString(PdvDataReader.GetOrdinal("TIPO_ARQUIVO"));
                     this.m_InfoPend.Situacao = PdvDataReader.GetInt32(PdvDataReader.GetOrdinal("SITUACAO"));
                     PdvDataReader.Close();
@@ -746,7 +744,7 @@ namespace BlocoX
                         richTextBoxPend.Text = richTextBoxPend.Text + "ECF: " + this.m_InfoPend.IdECF + "\n";
                    
 
-                    richTextBoxPend.Text = richTextBoxPend.Text + "Data: " + this.m_InfoPend.DataRZ.ToString("dd/MM/yyyy") + "\n";
+                    richTextBoxPend.Text = richTextBoxPend.Text + "Data: " + this.m_InfoPend.DataMes.ToString("dd/MM/yyyy") + "\n";
                     if (m_TipoArquivo == 1)
                     {
                         richTextBoxPend.Text = richTextBoxPend.Text + "CRO: " + this.m_InfoPend.CRO.ToString() + "\n";
@@ -783,7 +781,7 @@ namespace BlocoX
             }
             else
             {
-                // With nothing pending, the item fields are reset, while DataRZ and TipoArquivo
+                // With nothing pending, the item fields are reset, while DataMes and TipoArquivo
                 // keep their last values.
                 this.m_InfoPend.IdECF = "";
                 this.m_InfoPend.CRO = 0;
@@ -1067,7 +1065,7 @@ namespace BlocoX
                 ConfigurarAmbiente(loginBD);
             }
         }
-        private void label1_Click(object sender, EventArgs e)
+        private void labelInfoGeral_Click(object sender, EventArgs e)
         {
         }
         private void buttonCCert_Click(object sender, EventArgs e)
@@ -1091,7 +1089,7 @@ namespace BlocoX
         {
             ExecutarScripts();
         }
-        private void label2_Click(object sender, EventArgs e)
+        private void lblTipoArq_Click(object sender, EventArgs e)
         {
         }
         /// <summary>
@@ -1101,7 +1099,7 @@ namespace BlocoX
         {
             m_ConfigFile.CodigoFilial = textBoxCodigoFilial.Text;
         }
-        private void richTextBox1_TextChanged(object sender, EventArgs e)
+        private void richTextBoxPend1_TextChanged(object sender, EventArgs e)
         {
         }
         private void buttonBuscarPendencias_Click(object sender, EventArgs e)
@@ -1173,14 +1171,14 @@ namespace BlocoX
                 }
             }
         }
-        private void groupBox1_Enter(object sender, EventArgs e)
+        private void groupBoxPendencias_Enter(object sender, EventArgs e)
         {
         }
-        private void button1_Click_2(object sender, EventArgs e)
+        private void buttonInterromper_Click(object sender, EventArgs e)
         {
             m_ContinuarProcessamento = false;
         }
-        private void buttonInterromper_Click(object sender, EventArgs e)
+        private void LPBlocoX_Click(object sender, EventArgs e)
         {
         }
         /// <summary>
@@ -1219,7 +1217,7 @@ namespace BlocoX
         {
             ProcessarArquivosBlocoX();
         }
-        private void button4_Click(object sender, EventArgs e)
+        private void btnInterromperProcessamento_Click(object sender, EventArgs e)
         {
             m_ContinuarProcessamento = false;
         }
@@ -1251,7 +1249,7 @@ namespace BlocoX
         /// <summary>
         /// Toggles the pending panel and aligns its controls with the automatic-mode flag.
         /// </summary>
-        private void button1_Click_4(object sender, EventArgs e)
+        private void buttonVerificarPendencias_Click(object sender, EventArgs e)
         {
             if (ProcessoAutoLigado)
                 DesabilitarCamposDePendencias();
@@ -1263,7 +1261,7 @@ namespace BlocoX
             else
                 gbPendencias.Visible = true;
         }
-        private void button2_Click(object sender, EventArgs e)
+        private void buttonIniciarProcessoAuto_Click(object sender, EventArgs e)
         {
             // The flag is set before the call because DesabilitarCamposDePendencias reads it.
             ProcessoAutoLigado = true;
@@ -1282,9 +1280,9 @@ namespace BlocoX
             buttonFinalizarProcessoAuto.Enabled = false;
             buttonIniciarProcessoAuto.Enabled = true;
         }
-        private void radioButton2_CheckedChanged(object sender, EventArgs e)
+        private void rbReducaoZ_CheckedChanged(object sender, EventArgs e)
         {
-            if (radioButton2.Checked)
+            if (rbReducaoZ.Checked)
             {
                 m_TipoArquivo = 1;
                 lblTipoArq.Text = "Tipo de Arquivo: Redução Z";
@@ -1292,9 +1290,9 @@ namespace BlocoX
                 cbEstoqueVazio.Enabled = false;
             }
         }
-        private void radioButton1_CheckedChanged(object sender, EventArgs e)
+        private void rbEstoqueMensal_CheckedChanged(object sender, EventArgs e)
         {
-            if (radioButton1.Checked)
+            if (rbEstoqueMensal.Checked)
             {
                 m_TipoArquivo = 2;
                 lblTipoArq.Text = "Tipo de Arquivo: Estoque Mensal";
@@ -1308,7 +1306,7 @@ namespace BlocoX
         private bool m_AmbienteProducao = true;
         private sInfoPendencia m_InfoPend = new sInfoPendencia();
         /// <summary>
-        /// Starts at 1 to match radioButton2, which the designer checks by default.
+        /// Starts at 1 to match rbReducaoZ, which the designer checks by default.
         /// </summary>
         private int m_TipoArquivo = 1; //1-RZ 2-EM
         private bool m_ContinuarProcessamento = false;

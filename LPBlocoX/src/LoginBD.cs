@@ -6,10 +6,10 @@ namespace BlocoX
   public class LoginBD : System.Windows.Forms.Form
   {
     bool m_blnOk = false;
-    private System.Windows.Forms.Label label1;
-    private System.Windows.Forms.Label label2;
-    private System.Windows.Forms.Label label3;
-    private System.Windows.Forms.Label label4;
+    private System.Windows.Forms.Label labelServidor;
+    private System.Windows.Forms.Label labelBD;
+    private System.Windows.Forms.Label labelUsuario;
+    private System.Windows.Forms.Label labelSenha;
     private System.Windows.Forms.TextBox textBoxServidor;
     private System.Windows.Forms.TextBox textBoxBD;
     private System.Windows.Forms.TextBox textBoxUsuario;
@@ -92,10 +92,10 @@ namespace BlocoX
     }
     private void InitializeComponent()
     {
-      this.label1 = new System.Windows.Forms.Label();
-      this.label2 = new System.Windows.Forms.Label();
-      this.label3 = new System.Windows.Forms.Label();
-      this.label4 = new System.Windows.Forms.Label();
+      this.labelServidor = new System.Windows.Forms.Label();
+      this.labelBD = new System.Windows.Forms.Label();
+      this.labelUsuario = new System.Windows.Forms.Label();
+      this.labelSenha = new System.Windows.Forms.Label();
       this.textBoxServidor = new System.Windows.Forms.TextBox();
       this.textBoxBD = new System.Windows.Forms.TextBox();
       this.textBoxUsuario = new System.Windows.Forms.TextBox();
@@ -105,33 +105,33 @@ namespace BlocoX
       this.buttonCancelar = new System.Windows.Forms.Button();
       this.SuspendLayout();
       // 
-      // label1
+      // labelServidor
       // 
-      this.label1.AutoSize = true;
-      this.label1.Location = new System.Drawing.Point(14, 16);
-      this.label1.Name = "label1";
-      this.label1.Text = "Servidor:";
+      this.labelServidor.AutoSize = true;
+      this.labelServidor.Location = new System.Drawing.Point(14, 16);
+      this.labelServidor.Name = "labelServidor";
+      this.labelServidor.Text = "Servidor:";
       // 
-      // label2
+      // labelBD
       // 
-      this.label2.AutoSize = true;
-      this.label2.Location = new System.Drawing.Point(14, 42);
-      this.label2.Name = "label2";
-      this.label2.Text = "Banco de dados:";
+      this.labelBD.AutoSize = true;
+      this.labelBD.Location = new System.Drawing.Point(14, 42);
+      this.labelBD.Name = "labelBD";
+      this.labelBD.Text = "Banco de dados:";
       // 
-      // label3
+      // labelUsuario
       // 
-      this.label3.AutoSize = true;
-      this.label3.Location = new System.Drawing.Point(14, 94);
-      this.label3.Name = "label3";
-      this.label3.Text = "Usuário:";
+      this.labelUsuario.AutoSize = true;
+      this.labelUsuario.Location = new System.Drawing.Point(14, 94);
+      this.labelUsuario.Name = "labelUsuario";
+      this.labelUsuario.Text = "Usuário:";
       // 
-      // label4
+      // labelSenha
       // 
-      this.label4.AutoSize = true;
-      this.label4.Location = new System.Drawing.Point(14, 120);
-      this.label4.Name = "label4";
-      this.label4.Text = "Senha:";
+      this.labelSenha.AutoSize = true;
+      this.labelSenha.Location = new System.Drawing.Point(14, 120);
+      this.labelSenha.Name = "labelSenha";
+      this.labelSenha.Text = "Senha:";
       // 
       // textBoxServidor
       // 
@@ -206,10 +206,10 @@ namespace BlocoX
       this.Controls.Add(this.checkBoxAW);
       this.Controls.Add(this.textBoxBD);
       this.Controls.Add(this.textBoxServidor);
-      this.Controls.Add(this.label4);
-      this.Controls.Add(this.label3);
-      this.Controls.Add(this.label2);
-      this.Controls.Add(this.label1);
+      this.Controls.Add(this.labelSenha);
+      this.Controls.Add(this.labelUsuario);
+      this.Controls.Add(this.labelBD);
+      this.Controls.Add(this.labelServidor);
       this.FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog;
       this.MaximizeBox = false;
       this.MinimizeBox = false;

@@ -15,7 +15,7 @@ using static BlocoX.Tests.Ambiente;
 namespace BlocoX.Tests
 {
     /// <summary>
-    /// The jobs of the LPBlocoX window (P1-P10), through its own handlers on a shown form, all on one UI
+    /// The jobs of the LPBlocoX window, through its own handlers on a shown form, all on one UI
     /// thread. A timer there closes the message boxes, keeping their texts in Mensagens, and hands the
     /// dialogs a test expects (AoAbrir) to the test's action; any other window is closed and noted.
     /// </summary>
@@ -148,7 +148,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P1_InicioMostraConexaoFilialCertificadoDoCnpjEAmbiente()
+        public void InicioMostraConexaoFilialCertificadoDoCnpjEAmbiente()
         {
             Reiniciar();
             TrocarNoCfg("[CERTSUB]" + Subject + "\r\n", "");
@@ -159,7 +159,7 @@ namespace BlocoX.Tests
                 ComJanela(j =>
                 {
                     Assert.Empty(Mensagens);
-                    // Issue 5 item 2: of the certificate found for the CNPJ, only its subject is kept.
+                    // Of the certificate found for the CNPJ, only its subject is kept.
                     Assert.Equal("Servidor: " + Servidor + " BD: " + BD + "\nCertificado: " + Subject, Texto(j, "labelInfoGeral"));
                     Assert.Equal(CodigoFilial + Cnpj, Texto(j, "textBoxCodigoFilial") + Texto(j, "txtCnpjFilial"));
                     Assert.Equal("Ambiente: Homologação", Texto(j, "labelAmbiente"));
@@ -170,7 +170,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P2_LoginRecusaDadosErradosEOkGravaBXcfg()
+        public void LoginRecusaDadosErradosEOkGravaBXcfg()
         {
             Reiniciar();
             TrocarNoCfg("[SENHA]" + Senha, "[SENHA]errada");
@@ -196,7 +196,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P2_CancelarNoLoginFechaOPrograma()
+        public void CancelarNoLoginFechaOPrograma()
         {
             Reiniciar();
             TrocarNoCfg("[SENHA]" + Senha, "[SENHA]errada");
@@ -206,7 +206,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P3_ConfigCertFiltraRecusaSubjectVazioEOkGravaOEscolhido()
+        public void ConfigCertFiltraRecusaSubjectVazioEOkGravaOEscolhido()
         {
             Reiniciar();
             bool soValidos = false;
@@ -238,7 +238,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P3_CertificadoDoBancoTerminaNoDispositivoDeLicencaEOkGravaCertDb()
+        public void CertificadoDoBancoTerminaNoDispositivoDeLicencaEOkGravaCertDb()
         {
             Reiniciar();
             Executar("INSERT INTO DBO.BLOCOX_CERTIFICADO_DIGITAL (CODIGO_FILIAL, CERTIFICADO, DATA_INI_VALIDADE, DATA_FIM_VALIDADE, INATIVO) " +
@@ -259,7 +259,7 @@ namespace BlocoX.Tests
             ComJanela(j =>
             {
                 Clicar(j, "buttonCCert_Click");
-                // Issue 5 item 4: it reads the branch's certificate and stops at the device, not at a null connection.
+                // It reads the branch's certificate and stops at the device, not at a null connection.
                 Assert.Equal(new[] { dispositivo }, Mensagens);
                 Assert.Equal(0, itens);
                 Assert.Contains("[CERTSUB]" + Subject + "\r\n[CERTDB]True", Cfg);
@@ -267,7 +267,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P4_ExecutarScriptsRodaOsSqlEmOrdemDeNomeESemNenhumAvisa()
+        public void ExecutarScriptsRodaOsSqlEmOrdemDeNomeESemNenhumAvisa()
         {
             Reiniciar();
             string a = Path.Combine(Pasta, "01_inserir.sql"), b = Path.Combine(Pasta, "02_atualizar.sql");
@@ -289,7 +289,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P5_CodigoDaFilialDigitadoBuscaOCnpj()
+        public void CodigoDaFilialDigitadoBuscaOCnpj()
         {
             Reiniciar();
             ComJanela(j =>
@@ -305,7 +305,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P6_BuscarPendenciasContaRZeEMDesdeADataEscolhidaEMostraAMaisAntiga()
+        public void BuscarPendenciasContaRZeEMDesdeADataEscolhidaEMostraAMaisAntiga()
         {
             Reiniciar();
             ComJanela(j =>
@@ -313,14 +313,14 @@ namespace BlocoX.Tests
                 Clicar(j, "btnBuscarPendencias_Click");
                 Assert.Equal("Quantidade Redução Z não transmitidas: 11\nReferentes a 2 ECFs.\n\nTipo: RZ\nECF: " + Ecf2 + "\nData: " +
                     Inicio.AddDays(2).ToString("dd/MM/yyyy") + "\nCRO: 2\nCRZ: 17\nSituação: gerar\n", Texto(j, "richTextBoxPend"));
-                C<RadioButton>(j, "radioButton1").Checked = true;
+                C<RadioButton>(j, "rbEstoqueMensal").Checked = true;
                 // Another branch's accepted stock of that month leaves it pending here.
                 Executar("INSERT INTO DBO.LJ_BLOCOX_CONTROLE_GERA_XML (ID_BLOCOX, CODIGO_FILIAL, TIPO_ARQUIVO, ID_EQUIPAMENTO, CRO, CRZ, DATA_MES, SITUACAO) " +
                     "VALUES (2, @F, 'EM', '', 0, 0, @D, 6)", "@F", "000002", "@D", Inicio.AddMonths(1).AddDays(-1));
                 Clicar(j, "btnBuscarPendencias_Click");
                 Assert.Equal("Quantidade Estoque Mensal não transmitidos: 2\n\nTipo: EM\nData: " +
                     Inicio.AddMonths(1).AddDays(-1).ToString("dd/MM/yyyy") + "\nSituação: gerar\n", Texto(j, "richTextBoxPend"));
-                C<RadioButton>(j, "radioButton2").Checked = true;
+                C<RadioButton>(j, "rbReducaoZ").Checked = true;
                 C<DateTimePicker>(j, "dateTimePickerIniBX").Value = Dia20;
                 Clicar(j, "btnBuscarPendencias_Click");
                 Assert.StartsWith("Quantidade Redução Z não transmitidas: 2\n", Texto(j, "richTextBoxPend"));
@@ -329,7 +329,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P7_ResolverUmaRegeraAReducaoZRejeitadaETerminaAprovadaComRecibo()
+        public void ResolverUmaRegeraAReducaoZRejeitadaETerminaAprovadaComRecibo()
         {
             Reiniciar();
             DateTime data = Inicio.AddDays(2);
@@ -342,7 +342,7 @@ namespace BlocoX.Tests
             {
                 Clicar(j, "btnBuscarPendencias_Click");
                 Assert.EndsWith("Situação: erro\n", Texto(j, "richTextBoxPend"));
-                // Issue 5 item 1: the visible "Forçar regerar" reaches Main; without it the rejected file stays as it is.
+                // The visible "Forçar regerar" reaches Main; without it the rejected file stays as it is.
                 C<CheckBox>(j, "cbFRegerar").Checked = true;
                 Clicar(j, "btnResolverUmaPendencia_Click");
                 string recibo = (string)Escalar("SELECT RECIBO FROM DBO.LJ_BLOCOX_CONTROLE_GERA_XML WHERE ID_BLOCOX = 2 AND SITUACAO = 6");
@@ -356,13 +356,13 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P7_ValidacaoMarcadaRecusaNoWebServiceDeValidacaoEMostraOMotivo()
+        public void ValidacaoMarcadaRecusaNoWebServiceDeValidacaoEMostraOMotivo()
         {
             Reiniciar();
             ComJanela(j =>
             {
                 Clicar(j, "btnBuscarPendencias_Click");
-                // Issue 5 item 1: the visible "Usar web service de validação" reaches Main: refused at once,
+                // The visible "Usar web service de validação" reaches Main: refused at once,
                 // where a file sent without validation is consulted only a minute later.
                 C<CheckBox>(j, "cbUsarWSDeValidacao").Checked = true;
                 Assert.InRange(Resolver(j, "btnResolverUmaPendencia_Click"), 0, 40);
@@ -373,7 +373,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P8_ResolverTodasTransmiteAFilaDesdeADataUmaVezPorExecucao()
+        public void ResolverTodasTransmiteAFilaDesdeADataUmaVezPorExecucao()
         {
             Reiniciar();
             ComJanela(j =>
@@ -395,7 +395,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P8_ResolverTodasComValidacaoParaNaPrimeiraRejeicao()
+        public void ResolverTodasComValidacaoParaNaPrimeiraRejeicao()
         {
             Reiniciar();
             ComJanela(j =>
@@ -412,7 +412,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P9_InterromperEncerraResolverUmaDeEstoqueVazioPermitidoAposATransmissao()
+        public void InterromperEncerraResolverUmaDeEstoqueVazioPermitidoAposATransmissao()
         {
             Reiniciar();
             DateTime mes = Inicio.AddMonths(1).AddDays(-1);
@@ -424,7 +424,7 @@ namespace BlocoX.Tests
             {
                 ComJanela(j =>
                 {
-                    C<RadioButton>(j, "radioButton1").Checked = true;
+                    C<RadioButton>(j, "rbEstoqueMensal").Checked = true;
                     Clicar(j, "btnBuscarPendencias_Click");
                     // "Permite enviar estoque vazio": without it the empty month is not generated at all.
                     C<CheckBox>(j, "cbEstoqueVazio").Checked = true;
@@ -436,7 +436,7 @@ namespace BlocoX.Tests
                         if (Contar("SITUACAO = 4") > 0 || relogio.Elapsed.TotalSeconds > 40)
                         {
                             vigia.Dispose();
-                            Clicar(j, "button4_Click");
+                            Clicar(j, "btnInterromperProcessamento_Click");
                         }
                     };
                     Assert.InRange(Resolver(j, "btnResolverUmaPendencia_Click"), 0, 30);
@@ -450,7 +450,7 @@ namespace BlocoX.Tests
         }
 
         [Fact]
-        public void P10_VerificarPendenciasMostraOPainelEProcessoAutomaticoTravaOsControles()
+        public void VerificarPendenciasMostraOPainelEProcessoAutomaticoTravaOsControles()
         {
             Reiniciar();
             ComJanela(j =>
@@ -459,15 +459,15 @@ namespace BlocoX.Tests
                 string[] travados = { "btnResolverUmaPendencia", "btnResolverTodasPendencias", "btnInterromperProcessamento", "cbFRegerar",
                     "cbUsarWSDeValidacao", "gbTipoDeArquivo", "buttonExeScript", "buttonCCert", "buttonIniciarProcessoAuto" };
                 Assert.False(painel.Visible);
-                Clicar(j, "button1_Click_4");
+                Clicar(j, "buttonVerificarPendencias_Click");
                 Assert.True(painel.Visible);
-                Clicar(j, "button2_Click");
+                Clicar(j, "buttonIniciarProcessoAuto_Click");
                 Assert.All(travados, n => Assert.False(C<Control>(j, n).Enabled, n));
                 Assert.True(C<Control>(j, "buttonFinalizarProcessoAuto").Enabled);
                 Clicar(j, "buttonFinalizarProcessoAuto_Click");
                 Assert.All(travados, n => Assert.True(C<Control>(j, n).Enabled, n));
                 Assert.False(C<Control>(j, "buttonFinalizarProcessoAuto").Enabled);
-                Clicar(j, "button1_Click_4");
+                Clicar(j, "buttonVerificarPendencias_Click");
                 Assert.False(painel.Visible);
             });
         }
