@@ -37,9 +37,9 @@ namespace Beltaro.BlocoX
         /// <param name="strUser"></param>
         /// <param name="strPassword"></param>
         /// <param name="strSource"></param>
-        /// <param name="strCalalog"></param>
+        /// <param name="strCatalog"></param>
         /// <returns></returns>
-        public string ConnectionString(bool bWindowsAutentication, string strUser, string strPassword, string strSource, string strCalalog)
+        public string ConnectionString(bool bWindowsAutentication, string strUser, string strPassword, string strSource, string strCatalog)
         {
             string strConnectionString = "";
 
@@ -48,13 +48,13 @@ namespace Beltaro.BlocoX
                 // With integrated security, user and password are ignored.
                 strConnectionString = "packet size=4096; Integrated Security=SSPI ;" +
                                       "data source=" + strSource +
-                                      ";persist security info=false; initial catalog=" + strCalalog + ";";
+                                      ";persist security info=false; initial catalog=" + strCatalog + ";";
             }
             else
             {
                 strConnectionString =
                     "packet size=4096;user id=" + strUser + ";password=" + strPassword + ";" +
-                    "data source=" + strSource + ";persist security info=false; initial catalog=" + strCalalog + ";";
+                    "data source=" + strSource + ";persist security info=false; initial catalog=" + strCatalog + ";";
             }
 
             return strConnectionString;

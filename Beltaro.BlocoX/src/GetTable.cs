@@ -109,7 +109,7 @@ namespace Beltaro.BlocoX
         /// Método que executa um comando update.
         /// </summary>
         /// <returns></returns>
-        public List<object> LoadUpdate(string strInstucaoSql, int Timeout = -1)
+        public List<object> LoadUpdate(string strInstrucaoSql, int Timeout = -1)
         {
             string strMetodo = "";
             SqlConnection cnx = null;
@@ -118,7 +118,7 @@ namespace Beltaro.BlocoX
             try
             {
                 strMetodo = "new SqlCommand";
-                using (SqlCommand cmd = new SqlCommand(strInstucaoSql, cnx))
+                using (SqlCommand cmd = new SqlCommand(strInstrucaoSql, cnx))
                 {
                     strMetodo = "CommandType";
                     cmd.CommandType = CommandType.Text;
@@ -153,7 +153,7 @@ namespace Beltaro.BlocoX
                     }
                 }
                 catch (Exception) { }
-                throw new Exception("LoadUpdate(" + strMetodo + ")[" + strInstucaoSql + "] " + ex.Message + strErroRollback, ex);
+                throw new Exception("LoadUpdate(" + strMetodo + ")[" + strInstrucaoSql + "] " + ex.Message + strErroRollback, ex);
             }
         }
 

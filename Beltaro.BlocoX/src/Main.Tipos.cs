@@ -205,10 +205,7 @@ namespace Beltaro.BlocoX
         /// </summary>
         public int LockSession(int intlock)
         {
-            int linhaafetadas = 1;
-
-
-            return linhaafetadas;
+            return 1;
         }
 
         public void creatTemp()

@@ -183,7 +183,7 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
         {
             try
             {
-                string strSerial = "";
+                string strCertificados = "";
                 string strAssunto, strFiltroMaiusculo;
 
                 X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
@@ -192,10 +192,9 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
                 // FindByTimeValid with true keeps only certificates valid now whose chain also
                 // validates.
                 if (blnValido) 
-                    collection = (X509Certificate2Collection)store.Certificates.Find
-            (X509FindType.FindByTimeValid, DateTime.Now, true);
+                    collection = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
                 else
-                    collection = (X509Certificate2Collection)store.Certificates;
+                    collection = store.Certificates;
 
                 // The filter ignores trailing spaces and letter case. For example, "acme ltda "
                 // matches a subject containing "ACME LTDA". An empty filter lists every
@@ -207,23 +206,21 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
                     if (strFiltroMaiusculo.Length > 0)
                     {
                         if (strAssunto.ToUpper().Contains(strFiltroMaiusculo))
-                           strSerial += strAssunto + "\r" + x509.NotBefore.ToString(FormatoData) + "\r" +  x509.NotAfter.ToString(FormatoData) + "\n";
+                           strCertificados += strAssunto + "\r" + x509.NotBefore.ToString(FormatoData) + "\r" +  x509.NotAfter.ToString(FormatoData) + "\n";
                         
                     }
                     else
-                        strSerial += strAssunto + "\r" + x509.NotBefore.ToString(FormatoData) + "\r" + x509.NotAfter.ToString(FormatoData) + "\n";
+                        strCertificados += strAssunto + "\r" + x509.NotBefore.ToString(FormatoData) + "\r" + x509.NotAfter.ToString(FormatoData) + "\n";
                 }
 
                 store.Close();
 
-                store =
-         new X509Store(StoreName.My, StoreLocation.LocalMachine);
+                store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
                 store.Open(OpenFlags.OpenExistingOnly);
                 if (blnValido)
-                    collection = (X509Certificate2Collection)store.Certificates.Find
-            (X509FindType.FindByTimeValid, DateTime.Now, true);
+                    collection = store.Certificates.Find(X509FindType.FindByTimeValid, DateTime.Now, true);
                 else
-                    collection = (X509Certificate2Collection)store.Certificates;
+                    collection = store.Certificates;
                 foreach (X509Certificate2 x509 in collection)
                 {
                     strAssunto = x509.Subject;
@@ -233,20 +230,20 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
                             // A machine certificate is skipped when its subject text already
                             // appears anywhere in the result. A subject that is a substring of one
                             // already listed is therefore skipped as well.
-                            if (!strSerial.Contains(strAssunto))
-                                strSerial += strAssunto + "\r" + x509.NotBefore.ToString(FormatoData) + "\r" + x509.NotAfter.ToString(FormatoData) + "\n";
+                            if (!strCertificados.Contains(strAssunto))
+                                strCertificados += strAssunto + "\r" + x509.NotBefore.ToString(FormatoData) + "\r" + x509.NotAfter.ToString(FormatoData) + "\n";
                         }
                     }
                     else
                     {
-                        if (!strSerial.Contains(strAssunto))
-                            strSerial += strAssunto + "\r" + x509.NotBefore.ToString(FormatoData) + "\r" + x509.NotAfter.ToString(FormatoData) + "\n";
+                        if (!strCertificados.Contains(strAssunto))
+                            strCertificados += strAssunto + "\r" + x509.NotBefore.ToString(FormatoData) + "\r" + x509.NotAfter.ToString(FormatoData) + "\n";
                     }
                 }
                 store.Close();
 
 
-                return strSerial;
+                return strCertificados;
             }
             catch (Exception ex)
             {
@@ -395,15 +392,13 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
             builder.AppendLine(Convert.ToBase64String(cert.Export(X509ContentType.Cert), Base64FormattingOptions.InsertLineBreaks));
             builder.AppendLine("-----END CERTIFICATE-----");
 
-            string content = builder.ToString();
-
-            return content;
+            return builder.ToString();
         }
 
         public static X509Certificate2 RetornarCertificadoDigitalConvertidoDeBase64(string certificadoDigitalBase64, Boolean ModoAutomatico = true)
         {
-            string inicioCertificado = String.Format("-----BEGIN CERTIFICATE-----", certificadoDigitalBase64);
-            string fimCertificado = String.Format("-----END CERTIFICATE-----", certificadoDigitalBase64);
+            string inicioCertificado = "-----BEGIN CERTIFICATE-----";
+            string fimCertificado = "-----END CERTIFICATE-----";
 
             // If the begin marker is absent, IndexOf returns -1 and the start falls one character
             // before the marker length, so parsing then fails or reads wrong text.
@@ -422,8 +417,8 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
         private static byte[] GetPem(string type, byte[] data)
         {
             String pemText = System.Text.Encoding.UTF8.GetString(data);
-            String header = String.Format("-----BEGIN CERTIFICATE-----", type);
-            String footer = String.Format("-----END CERTIFICATE-----", type);
+            String header = "-----BEGIN CERTIFICATE-----";
+            String footer = "-----END CERTIFICATE-----";
 
 
             // Only the first block between the markers is decoded; any further blocks in the data
@@ -437,8 +432,8 @@ namespace Beltaro.BlocoX.Transmissao.PriviNia.Resources
 
         public X509Certificate2 RetornarCertificadoDigitalFromBase64(string certificadoDigital)
         {
-            string inicioCertificado = String.Format("-----BEGIN CERTIFICATE-----", certificadoDigital);
-            string fimCertificado = String.Format("-----END CERTIFICATE-----", certificadoDigital);
+            string inicioCertificado = "-----BEGIN CERTIFICATE-----";
+            string fimCertificado = "-----END CERTIFICATE-----";
 
             int posInicioCertificado = certificadoDigital.IndexOf(inicioCertificado) + inicioCertificado.Length;
             int posFimCertificado = certificadoDigital.IndexOf(fimCertificado, posInicioCertificado);

@@ -64,27 +64,18 @@ namespace Beltaro.BlocoX.Repositorio
                     // AddWithValue receives the SqlDbType as its value; the assignment to Value
                     // that follows replaces it, and the parameter type is then inferred from that
                     // value.
-                    sqlCommand.Parameters.AddWithValue("@codigo_filial", System.Data.SqlDbType.NVarChar).Value = (object)certificadoDigitalModel.Codigo_filial.Replace("'", ""); ;
-                    sqlCommand.Parameters.AddWithValue("@certificado", System.Data.SqlDbType.Text).Value = (object)certificadoDigitalModel.CertificadoCripto;
-                    sqlCommand.Parameters.AddWithValue("@data_ini_validade", System.Data.SqlDbType.DateTime).Value = (object)certificadoDigitalModel.Data_ini_validade;
-                    sqlCommand.Parameters.AddWithValue("@data_fim_validade", System.Data.SqlDbType.DateTime).Value = (object)certificadoDigitalModel.Data_fim_validade;
-                    sqlCommand.Parameters.AddWithValue("@inativo", System.Data.SqlDbType.Bit).Value = (object)(certificadoDigitalModel.Inativo == false ? 0 : 1);
+                    sqlCommand.Parameters.AddWithValue("@codigo_filial", System.Data.SqlDbType.NVarChar).Value = certificadoDigitalModel.Codigo_filial.Replace("'", "");
+                    sqlCommand.Parameters.AddWithValue("@certificado", System.Data.SqlDbType.Text).Value = certificadoDigitalModel.CertificadoCripto;
+                    sqlCommand.Parameters.AddWithValue("@data_ini_validade", System.Data.SqlDbType.DateTime).Value = certificadoDigitalModel.Data_ini_validade;
+                    sqlCommand.Parameters.AddWithValue("@data_fim_validade", System.Data.SqlDbType.DateTime).Value = certificadoDigitalModel.Data_fim_validade;
+                    sqlCommand.Parameters.AddWithValue("@inativo", System.Data.SqlDbType.Bit).Value = certificadoDigitalModel.Inativo == false ? 0 : 1;
                     sqlCommand.Parameters.AddWithValue("@data_para_transferencia", System.Data.SqlDbType.DateTime).Value = DateTime.Now;
 
                     sqlCon.Open();
 
                     // ExecuteNonQuery counts the rows of the INSERT or UPDATE only, not the
                     // trailing SELECT, so one call adds 0 or 1 for a single matching row.
-                    int numRows = Convert.ToInt32(sqlCommand.ExecuteNonQuery());
-                    // Both branches give the same result as adding numRows to contador.
-                    if (contador == 0)
-                    {
-                        contador = numRows;
-                    }
-                    else
-                    {
-                        contador = contador + numRows;
-                    }
+                    contador += sqlCommand.ExecuteNonQuery();
                 }
             }
             catch (SqlException ex)
@@ -114,19 +105,11 @@ namespace Beltaro.BlocoX.Repositorio
                         SqlCommand sqlCommand = new SqlCommand(strQuery, sqlCon);
                         // The ID stays a string; SQL Server converts it to the ID column type, so
                         // a non-numeric element fails at execution.
-                        sqlCommand.Parameters.AddWithValue("@Id", System.Data.SqlDbType.Int).Value = (object)valor.Replace("'", ""); ;
+                        sqlCommand.Parameters.AddWithValue("@Id", System.Data.SqlDbType.Int).Value = valor.Replace("'", "");
 
                         sqlCon.Open();
 
-                        int numRows = Convert.ToInt32(sqlCommand.ExecuteNonQuery());
-                        if (contador == 0)
-                        {
-                            contador = numRows;
-                        }
-                        else
-                        {
-                            contador = contador + numRows;
-                        }
+                        contador += sqlCommand.ExecuteNonQuery();
                     }
                 }
                 catch (SqlException ex)
@@ -149,15 +132,15 @@ namespace Beltaro.BlocoX.Repositorio
                 // The inactive-rows query is chosen only when bExibirInativos is true.
                 if (!bExibirInativos)
                 {
-                    strQuery = string.Format(Queries.RetornarCertificadosDigitaisQuery);
+                    strQuery = Queries.RetornarCertificadosDigitaisQuery;
                 }
                 else
                 {
-                    strQuery = string.Format(Queries.RetornarCertificadosDigitaisInativosQuery);
+                    strQuery = Queries.RetornarCertificadosDigitaisInativosQuery;
                 }
 
                 SqlCommand sqlCommand = new SqlCommand(strQuery, sqlConnection);
-                sqlCommand.Parameters.AddWithValue("@codigo_filial", System.Data.SqlDbType.NVarChar).Value = (object)codigoFilial;
+                sqlCommand.Parameters.AddWithValue("@codigo_filial", System.Data.SqlDbType.NVarChar).Value = codigoFilial;
 
                 // The connection belongs to the caller and is opened here only if it is not
                 // already open; it is left open afterwards.
