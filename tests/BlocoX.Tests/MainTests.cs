@@ -106,7 +106,7 @@ namespace BlocoX.Tests
         // The store's IE; the data's is 251234567.
         static void Ie(string ie) => Ambiente.Executar("UPDATE DBO.CADASTRO_CLI_FOR SET RG_IE = @IE WHERE CGC_CPF = @C", "@IE", ie, "@C", Ambiente.Cnpj);
 
-        // L1, L5, L6: start over the data; the pending counts against the thresholds (RZ warn 3 / block 10, EM warn 1 / block 3).
+        // Start over the data; the pending counts against the thresholds (RZ warn 3 / block 10, EM warn 1 / block 3).
         [Fact]
         public void IniciarBlocoXListaPendenciasAvisaEBloqueiaPeloLimite()
         {
@@ -146,7 +146,7 @@ namespace BlocoX.Tests
             Assert.Contains(Mensagens(), m => m.StartsWith("Erro ao tentar conectar com o banco de dados."));
         }
 
-        // L2, L12: the timer alone takes each pending file, signed with the store's certificate, to the SEFAZ's acceptance;
+        // The timer alone takes each pending file, signed with the store's certificate, to the SEFAZ's acceptance;
         // the stock lock is held while the stock file is generated and sent.
         [Fact]
         public void TemporizadorLevaCadaPendenciaAteOAceite()
@@ -176,7 +176,7 @@ namespace BlocoX.Tests
             }
         }
 
-        // L3 and @LXNAOGERA: one month's stock through an interruption of the timer; empty stock is generated only when allowed.
+        // One month's stock through an interruption of the timer; empty stock (@LXNAOGERA) is generated only when allowed.
         [Fact]
         public void GerarUmArquivoDeEstoqueVazioSoQuandoPermitido()
         {
@@ -212,7 +212,7 @@ namespace BlocoX.Tests
             }
         }
 
-        // L4: the oldest pending Z reduction is generated and signed, for the timer to carry on.
+        // The oldest pending Z reduction is generated and signed, for the timer to carry on.
         [Fact]
         public void GerarArquivosGeraAReducaoZPendenteMaisAntiga()
         {
@@ -227,7 +227,7 @@ namespace BlocoX.Tests
             Assert.Contains("<Signature", File.ReadAllText(Path.Combine(pasta, "BLOCOX", NomeRZ(Ecf1, MesPassado.AddDays(11), 45))));
         }
 
-        // L7: the store's certificates, filtered; the database's certificate is in the licence test below.
+        // The store's certificates, filtered; the database's certificate is in the licence test below.
         [Fact]
         public void ObterCertificadosListaOsDaLojaPeloFiltro()
         {
@@ -236,7 +236,7 @@ namespace BlocoX.Tests
             Assert.Equal("", pdv.ObterCertificados("NENHUM CERTIFICADO", false));
         }
 
-        // L9: the restricted environment (ETipo 3) answers from ECodigoRetorno; the parameters come from the store's
+        // The restricted environment (ETipo 3) answers from ECodigoRetorno; the parameters come from the store's
         // settings; EncerrarBlocoX stops the timer, even in the middle of a tick.
         [Fact]
         public void AmbienteRestritoEmulaORetornoEEncerrarPara()
@@ -264,7 +264,7 @@ namespace BlocoX.Tests
             Assert.Equal(ConnectionState.Closed, Ambiente.Campo<DadosAcesso>(restrito, "_dadosAcesso").objCnx.State);
         }
 
-        // L11: the branch's certificate kept in the database: inserted once, read, deactivated; the store's additional information.
+        // The branch's certificate kept in the database: inserted once, read, deactivated; the store's additional information.
         [Fact]
         public void RepositorioDeCertificadosGravaLeEInativa()
         {
@@ -288,7 +288,7 @@ namespace BlocoX.Tests
             }
         }
 
-        // L13: the helpers of ProcessorClass that need no device, Conversao and DapperExtensions.Query.
+        // The helpers of ProcessorClass that need no device, Conversao and DapperExtensions.Query.
         [Fact]
         public void AuxiliaresSemDispositivo()
         {
@@ -465,7 +465,7 @@ namespace BlocoX.Tests
             Assert.Equal("CN=LOJA CENTRO LTDA:11222333000181", outro.CertSubject);
         }
 
-        // L12: the stock-processing lock between sessions: taken, refused to a second session, released, taken by another.
+        // The stock-processing lock between sessions: taken, refused to a second session, released, taken by another.
         [Fact]
         public void BloqueioDoProcessamentoDeEstoqueEntreSessoes()
         {
