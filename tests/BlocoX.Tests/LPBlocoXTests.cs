@@ -15,7 +15,7 @@ using static BlocoX.Tests.Ambiente;
 namespace BlocoX.Tests
 {
     /// <summary>
-    /// The jobs of the LPBlocoX window, through its own handlers on a shown form, all on one UI
+    /// What the LPBlocoX window offers, through its own handlers on a shown form, all on one UI
     /// thread. A timer there closes the message boxes, keeping their texts in Mensagens, and hands the
     /// dialogs a test expects (AoAbrir) to the test's action; any other window is closed and noted.
     /// </summary>
